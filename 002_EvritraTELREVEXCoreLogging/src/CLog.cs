@@ -105,9 +105,9 @@ namespace Evritra.TELREVEX.Core.Logging
         public static bool writeException(string szLog,
                           string szTask,
                           Exception e,
-                          long lError,
-                          byte[] buffer,
-                          StackTrace stackTrace 
+                          long lError = 0,
+                          byte[] buffer = null,
+                          StackTrace stackTrace = null
       
                         )
         {
@@ -168,8 +168,8 @@ namespace Evritra.TELREVEX.Core.Logging
         public static bool writeWarning(string szLog,
                           string szTask,
                           long lError,
-                          byte[] buffer,
-                          StackTrace stackTrace 
+                          byte[] buffer = null,
+                          StackTrace stackTrace = null
         
                         )
         {
@@ -196,8 +196,8 @@ namespace Evritra.TELREVEX.Core.Logging
         public static bool writeError(string szLog,
                           string szTask,
                           long lError,
-                          byte[] buffer,
-                          StackTrace stackTrace)
+                          byte[] buffer = null,
+                          StackTrace stackTrace = null)
         {
             // Error, Exception, Critical and UnitTestFailure all map to the event log Error type.
             return CLog.write(LogLevel.Error,

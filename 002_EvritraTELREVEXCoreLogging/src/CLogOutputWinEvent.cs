@@ -28,7 +28,27 @@ namespace Evritra.TELREVEX.Core.Logging
        public bool empty(string target)
        {
            bool bRet = false;
-           
+           try
+           {
+               // write() creates the log and source target + "/Admin" or target + "/Operational";
+               // clear the event log behind each one that exists.
+               foreach (string channel in new string[] { "/Admin", "/Operational" })
+               {
+                   if (System.Diagnostics.EventLog.Exists(target + channel))
+                   {
+                       string logName = System.Diagnostics.EventLog.LogNameFromSourceName(target + channel, ".");
+                       // A source that names no log of its own writes to the Application log.
+                       using (System.Diagnostics.EventLog log = new System.Diagnostics.EventLog(String.IsNullOrEmpty(logName) ? "Application" : logName))
+                       {
+                           log.Clear();
+                       }
+                   }
+               }
+               bRet = true;
+           }
+           catch (System.Exception e)
+           {
+           }
            return bRet;
        }
 
