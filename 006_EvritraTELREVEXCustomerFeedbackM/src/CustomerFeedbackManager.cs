@@ -121,6 +121,15 @@ namespace Evritra.TELREVEX.CustomerFeedback.Manager
 
         public static void Uninstall()
         {
+            if (EventLog.Exists(EVENT_LOG))
+            {
+                EventLog.Delete(EVENT_LOG);
+            }
+
+            if (EventLog.SourceExists(EVENT_LOG))
+            {
+                EventLog.DeleteEventSource(EVENT_LOG);
+            }
         }
 
         public static void UploadEvents()
