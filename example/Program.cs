@@ -3,8 +3,11 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Evritra.MetricCollectionSDK;
 using Evritra.TELREVEX.Core.File;
 using Evritra.TELREVEX.Core.Logging;
+using Evritra.TELREVEX.CustomerFeedback.Manager;
+using Evritra.TELREVEX.CustomerFeedbackSDK;
 using Microsoft.Win32;
 
 namespace Evritra.Example
@@ -35,6 +38,18 @@ namespace Evritra.Example
             {
                 Console.WriteLine("verify(" + Path.GetFileName(file) + "): " + new CFileSignedBinaryEvritra(file).verify());
             }
+
+            // Customer feedback: install, take the subscription, store events through both SDKs, upload.
+            CustomerFeedbackManager.Install();
+            Console.WriteLine("MachineId: " + CustomerFeedbackManager.MachineId);
+            Console.WriteLine("DownloadSubscriptionFile: " + CustomerFeedbackManager.DownloadSubscriptionFile());
+            CustomerFeedbackManager.PopluateRegistry(CustomerFeedbackManager.ReadSubscriptionFile());
+            var metrics = new EvritraMetricCollectionCSharp("ExampleApp", "1.0", null, null, null, null, "USA", "en-US", "examplesuite", false);
+            Console.WriteLine("GetSettings: " + string.Join(", ", metrics.GetSettings().Select(s => s.Key + "=" + s.Value)));
+            Console.WriteLine("EvritraMetricCollectionCSharp.LogEvent: " + metrics.LogEvent(1, new[] { new eVarElement(20, "hello") }));
+            var feedback = new OmnitureMetricCollectionAgent("ExampleApp", "1.0", null, null, null, null, "USA", "en-US") { DataCollectionAllowed = true };
+            Console.WriteLine("OmnitureMetricCollectionAgent.LogFeatureActivity: " + feedback.LogFeatureActivity("Example", "run"));
+            CustomerFeedbackManager.UploadEvents();
         }
     }
 }

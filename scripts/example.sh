@@ -8,6 +8,7 @@ scripts/setup.sh
 scripts/build.sh
 run=$(mktemp -d /tmp/evritra-example-XXXXXX)
 source scripts/run-env.sh "$run"
+cp -r example/www/. "$STUB_ROOT"
 mono "$top/bin/Example.exe" "$TEST_DATA/signed-evritra.dll" "$TEST_DATA/unsigned.dll"
 echo "The stub server recorded:"
 cat "$STUB_RECORD"

@@ -1,9 +1,12 @@
-# Sourced with a run folder: a HOME of its own (Mono keeps its registry there), the local event log,
+# Sourced with a run folder: a HOME and a registry of its own, the local event log,
 # fresh test data, and the stub server as the HTTP proxy, stopped when the calling script exits.
 # No MONO_IOMAP (see shared/MONO-NOTES.md).
 run=$1
 mkdir -p "$run/home" "$run/eventlog" "$run/www" "$run/data"
 export HOME="$run/home"
+# As root Mono keeps HKLM beside its machine.config (/etc/mono/registry): a copy of that folder keeps it in the run.
+mkdir -p "$run/etc" && cp -r /etc/mono "$run/etc/" && rm -rf "$run/etc/mono/registry"
+export MONO_CFG_DIR="$run/etc"
 export MONO_EVENTLOG_TYPE="local:$run/eventlog"
 export STUB_ROOT="$run/www" STUB_RECORD="$run/posts.jsonl" TEST_DATA="$run/data"
 touch "$STUB_RECORD"

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Web.Script.Serialization;
+using Evritra.TELREVEX.CustomerFeedback.Manager;
 using Microsoft.Win32;
 
 namespace Evritra.Tests
@@ -55,6 +56,24 @@ namespace Evritra.Tests
         {
             string path = Path.Combine(Logs, file);
             return File.Exists(path) ? File.ReadAllText(path, Encoding.Unicode) : "";
+        }
+
+        public const string FeedbackLog = "Evritra-Customer Feedback";
+
+        /// <summary>The events the manager has stored, decompressed, oldest first.</summary>
+        public static List<Dictionary<string, string>> StoredEvents()
+        {
+            using (var log = new EventLog(FeedbackLog))
+            {
+                return log.Entries.Cast<EventLogEntry>()
+                    .Select(e => XmlString.ToDictionary(CompressedString.Decompress(e.Data))).ToList();
+            }
+        }
+
+        /// <summary>The bodies the stub server recorded for posts to url.</summary>
+        public static List<string> PostsTo(string url)
+        {
+            return Posts().Where(p => (string)p["url"] == url).Select(p => (string)p["body"]).ToList();
         }
 
         public static List<Dictionary<string, object>> Posts()

@@ -283,7 +283,7 @@ namespace Evritra.TELREVEX.CustomerFeedback.Manager
                         retVal = true;
 
                         Registry.SetValue(MetricCollectionSDKRegKey, MetricCollectionSubscriptionLastDownloadedDate,
-                            fileDownloadInfo.DateLastModified, RegistryValueKind.String);
+                            fileDownloadInfo.DateLastModified.ToString(), RegistryValueKind.String);
                     }
                 }
             }
