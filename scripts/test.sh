@@ -15,7 +15,7 @@ source scripts/run-env.sh "$run"
 xvfb=()
 [ -n "${DISPLAY:-}" ] || xvfb=(xvfb-run -a)
 set +e
-"${xvfb[@]}" mono "$runner" "$top/bin/Tests.dll" -noappdomain -parallel none -nologo 2>&1 | tee "$run/tests.out"
+"${xvfb[@]}" mono "$runner" "$top/bin/Tests.dll" -noappdomain -parallel none -nologo "$@" 2>&1 | tee "$run/tests.out"
 rc=${PIPESTATUS[0]}
 set -e
 # The closing line in the plain form: N passed, N failed.

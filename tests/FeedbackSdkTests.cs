@@ -89,6 +89,7 @@ namespace Evritra.Tests
         {
             Registry.SetValue(MetricKey, "MetricTest", 1, RegistryValueKind.DWord);
             Dictionary<string, string> stored = Stored(() => Agent(true).LogSearchActivity("dev"));
+            Registry.SetValue(MetricKey, "MetricTest", 0, RegistryValueKind.DWord);
             Assert.Equal("DEVELOPMENT_REPORT_SUITE_ID", stored["reportSuiteID"]);
             Assert.Equal("http://DEVELOPMENT_REPORT_SUITE_ID.112.2o7.net/b/ss/DEVELOPMENT_REPORT_SUITE_ID/6", stored["serverUrl"]);
         }

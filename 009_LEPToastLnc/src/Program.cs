@@ -147,6 +147,11 @@ namespace LEPToastLnc
             // would ever call Application.Exit and the process would hang holding the mutex.
             if (ShowToast() == true)
             {
+                // An unanswered toast ends the program after APP_AUTO_CLOSING_TIMER milliseconds.
+                System.Windows.Forms.Timer closingTimer = new System.Windows.Forms.Timer();
+                closingTimer.Interval = Program.APP_AUTO_CLOSING_TIMER;
+                closingTimer.Tick += ToastEventTimer;
+                closingTimer.Start();
                 System.Windows.Forms.Application.Run();
             }
 
