@@ -3,7 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Evritra.MetricCollectionSDK;
+using Evritra.QualityStats;
 using Evritra.TELREVEX.Core.File;
 using Evritra.TELREVEX.Core.Logging;
 using Evritra.TELREVEX.CustomerFeedback.Manager;
@@ -46,10 +48,20 @@ namespace Evritra.Example
             CustomerFeedbackManager.PopluateRegistry(CustomerFeedbackManager.ReadSubscriptionFile());
             var metrics = new EvritraMetricCollectionCSharp("ExampleApp", "1.0", null, null, null, null, "USA", "en-US", "examplesuite", false);
             Console.WriteLine("GetSettings: " + string.Join(", ", metrics.GetSettings().Select(s => s.Key + "=" + s.Value)));
-            Console.WriteLine("EvritraMetricCollectionCSharp.LogEvent: " + metrics.LogEvent(1, new[] { new eVarElement(20, "hello") }));
+            Console.WriteLine("EvritraMetricCollectionCSharp.LogEvent: " + metrics.LogEvent(1, new[] { new Evritra.MetricCollectionSDK.eVarElement(20, "hello") }));
             var feedback = new OmnitureMetricCollectionAgent("ExampleApp", "1.0", null, null, null, null, "USA", "en-US") { DataCollectionAllowed = true };
             Console.WriteLine("OmnitureMetricCollectionAgent.LogFeatureActivity: " + feedback.LogFeatureActivity("Example", "run"));
             CustomerFeedbackManager.UploadEvents();
+
+            // QualityStats: the installer has made the system data folder.
+            Directory.CreateDirectory(@"C:\ProgramData\Evritra\ExampleApp\QualityStats");
+            var stats = new EvritraQualityStats("ExampleApp", "1.0", "examplesuite");
+            Console.WriteLine("EvritraQualityStats.Initialize: " + stats.Initialize());
+            Console.WriteLine("GetSettings: " + string.Join(", ", stats.GetSettings().Select(s => s.Key + "=" + s.Value)));
+            Console.WriteLine("AreMetricsEnabled: " + stats.AreMetricsEnabled());
+            stats.LogEvent(7, new[] { new Evritra.QualityStats.eVarElement(30, "from the example") });
+            // The event is sent in the background.
+            Thread.Sleep(3000);
         }
     }
 }

@@ -8,7 +8,11 @@ scripts/setup.sh
 scripts/build.sh
 run=$(mktemp -d /tmp/evritra-example-XXXXXX)
 source scripts/run-env.sh "$run"
-cp -r example/www/. "$STUB_ROOT"
+cp -r "$top/example/www/." "$STUB_ROOT"
+# The QualityStats subscription, signed as its publisher would sign it.
+qs="$STUB_ROOT/download.vendor.example/enm/qualitystats/config"
+mkdir -p "$qs"
+xmlsec1 --sign --pkcs12 "$TEST_DATA/evritra.p12" --pwd test --output "$qs/QualityStatsSubscription.xml" "$top/example/QualityStatsSubscription.template.xml"
 mono "$top/bin/Example.exe" "$TEST_DATA/signed-evritra.dll" "$TEST_DATA/unsigned.dll"
 echo "The stub server recorded:"
 cat "$STUB_RECORD"

@@ -2,8 +2,8 @@
 # fresh test data, and the stub server as the HTTP proxy, stopped when the calling script exits.
 # No MONO_IOMAP (see shared/MONO-NOTES.md).
 run=$1
-mkdir -p "$run/home" "$run/eventlog" "$run/www" "$run/data"
-export HOME="$run/home"
+mkdir -p "$run/home" "$run/eventlog" "$run/www" "$run/data" "$run/tmp"
+export HOME="$run/home" TMPDIR="$run/tmp"
 # As root Mono keeps HKLM beside its machine.config (/etc/mono/registry): a copy of that folder keeps it in the run.
 mkdir -p "$run/etc" && cp -r /etc/mono "$run/etc/" && rm -rf "$run/etc/mono/registry"
 export MONO_CFG_DIR="$run/etc"
@@ -18,3 +18,5 @@ server=$!
 trap 'kill $server 2>/dev/null || true' EXIT
 export http_proxy="http://127.0.0.1:$port" https_proxy="http://127.0.0.1:$port"
 for i in $(seq 50); do python3 -c "import socket; socket.create_connection(('127.0.0.1', $port))" 2>/dev/null && break; sleep 0.1; done
+# QualityStats keeps its system folder under the current folder (a Windows path is one folder name here).
+cd "$run"

@@ -27,6 +27,8 @@ namespace Evritra.Tests
         static TestEnv()
         {
             Directory.CreateDirectory(Logs);
+            // The runner starts in bin/; QualityStats keeps its system folder under the current one.
+            Directory.SetCurrentDirectory(Home);
             string app = @"Software\Evritra\Logs\" + ProcessName.Split('.')[0];
             Output(app, "All", 1, 0x7FF, "all.log");
             Output(app, "Errors", 1, 4, "errors.log");

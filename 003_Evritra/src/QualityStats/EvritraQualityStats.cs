@@ -14,6 +14,7 @@ using Evritra.QualityStats.Services.ConversionManager;
 using Evritra.QualityStats.Services.FileAndDirectroryPermissions;
 using Evritra.QualityStats.Services.SessionManagement;
 using Evritra.QualityStats.CoreTypes;
+using FileDownloader = Evritra.QualityStats.Services.FileDownloader;
 
 using Evritra.Tools.OmnitureTransmitter;
 using Evritra.Tools.Logging; //logger
@@ -1013,9 +1014,9 @@ namespace Evritra.QualityStats
                                     {
                                         // Thread killed event has been set, exit this loop
                                         Logger.Log(Logger.LogSeverity.Information, "Exiting because got thread kill event");
-                                        // Exiting on a kill event leaves sentSuccessful true, so
-                                        // the whole cache is cleared, including any records that
-                                        // were not sent.
+                                        // The records not yet sent go back to the cache.
+                                        sentSuccessful = false;
+                                        DumpEventsToCache(cachedEvents);
                                         break;
                                     }
                                 }

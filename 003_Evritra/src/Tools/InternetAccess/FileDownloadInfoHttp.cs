@@ -63,14 +63,13 @@ namespace Evritra.Tools.InternetAccess
 		}
 
 		/// <summary>
-		/// The directory and name are joined with a backslash: "C:\dl" and "a.zip" give
-		/// "C:\dl\a.zip".
+		/// The directory and name are joined with Path.Combine, as the readers of the file join them.
 		/// </summary>
 		public string AbsoulteFileName
 		{
 			get
 			{
-				return m_downloadDir + @"\" + m_fileName;
+				return System.IO.Path.Combine(m_downloadDir, m_fileName);
 			}
 		}
 

@@ -76,7 +76,6 @@ namespace Evritra.Tools.InternetAccess {
                     }
                         catch (System.Net.Sockets.SocketException se) {
                             Evritra.Tools.Logging.Logger.Log(Evritra.Tools.Logging.Logger.LogSeverity.Information, "SocketException occurred: {0}", se.Message);
-                            break;
                         }
                     }
                 // The warning is logged only when no host resolved.

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
-using Evritra.QualityStats.Services.Xml;
+using Evritra.TELREVEX.CustomerFeedback.Manager;
 using Evritra.Tools.Logging;
 
 namespace Evritra.QualityStats.Services.EventOfflineCache

@@ -5,7 +5,7 @@ using Evritra.QualityStats.Services.Settings;
 using Evritra.Tools.Logging;
 
 
-namespace Evritra.QualityStats.Services.SubscriptionCache
+namespace Evritra.QualityStats.Services.FileDownloader
 {
     /// <summary>
     /// Possible outcomes of one attempt to download the subscription file.
