@@ -4,6 +4,7 @@ set -euo pipefail
 need=()
 command -v mono >/dev/null || need+=(mono-complete)
 command -v xvfb-run >/dev/null || need+=(xvfb)
+command -v xauth >/dev/null || need+=(xauth)
 command -v osslsigncode >/dev/null || need+=(osslsigncode)
 command -v xmlsec1 >/dev/null || need+=(xmlsec1)
 command -v cert-sync >/dev/null || need+=(ca-certificates-mono)
