@@ -178,7 +178,8 @@ namespace Evritra.QualityStats.Services.SubscriptionCache
                     try
                     {
                         var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
-                        using (XmlReader reader = XmlReader.Create(File.OpenRead(_subscriptionFileAndPath), settings))
+                        using (FileStream stream = File.OpenRead(_subscriptionFileAndPath))
+                        using (XmlReader reader = XmlReader.Create(stream, settings))
                         {
                             _subscription = (QualityStatsSubscription)new XmlSerializer(typeof(QualityStatsSubscription)).Deserialize(reader);
                         }
