@@ -97,6 +97,19 @@ namespace Evritra.Tests
         }
 
         [Fact]
+        public void UploadedValuesArriveAsTheyWereLogged()
+        {
+            const string value = "Sales & Support <EU> \"x\"";
+            foreach (string consumer in new[] { InnovApps, Omniture })
+            {
+                string url = "http://escape.example/" + Guid.NewGuid().ToString("N");
+                CustomerFeedbackManager.LogEvent(consumer, Event(url, value));
+                CustomerFeedbackManager.UploadEvents();
+                Assert.Equal(value, (string)XElement.Parse(TestEnv.PostsTo(url).Single()).Element("eVar7"));
+            }
+        }
+
+        [Fact]
         public void SubscriptionFromTheServerEndsUpInTheRegistry()
         {
             string dir = Path.Combine(TestEnv.WebRoot, "download.example", "metrics");

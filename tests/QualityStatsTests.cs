@@ -133,7 +133,7 @@ namespace Evritra.Tests
         {
             var stats = Stats("QSSend", "qsuite");
             stats.Initialize();
-            string marker = Guid.NewGuid().ToString("N");
+            string marker = Guid.NewGuid().ToString("N") + " & <x>";
             stats.LogEvent(42, new[] { new eVarElement(30, marker) }, new[] { new eListElement(new List<string> { "a", "b" }) });
             stats.trackEvent("c", "a", "l", 1, new Dictionary<string, string> { { "events", "event43" }, { "eVar30", marker } });
             stats.LogEvent("consumer", new Dictionary<string, string> { { "events", "event44" }, { "eVar30", marker } });
@@ -158,13 +158,13 @@ namespace Evritra.Tests
         {
             var stats = Stats("QSCache", "qsuite");
             stats.Initialize();
-            string marker = Guid.NewGuid().ToString("N");
+            string id = Guid.NewGuid().ToString("N"), marker = id + " & <x>";
             WithServerDown(() =>
             {
                 stats.LogEvent(1, new[] { new eVarElement(30, marker) });
                 Assert.Equal(1, WaitForCache("QSCache", 1));
             });
-            Assert.Empty(TestEnv.PostsTo(Url("qsuite")).Where(p => p.Contains(marker)));
+            Assert.Empty(TestEnv.PostsTo(Url("qsuite")).Where(p => p.Contains(id)));
 
             stats.LogEvent(2, new[] { new eVarElement(30, marker) });
             List<XElement> posts = WaitForPosts("qsuite", Marked(marker), 2);

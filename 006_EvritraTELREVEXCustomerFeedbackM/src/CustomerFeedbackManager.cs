@@ -264,7 +264,7 @@ namespace Evritra.TELREVEX.CustomerFeedback.Manager
 
                     if (!String.IsNullOrEmpty(dtLastDownloaded))
                     {
-                        lastDateDownloaded = DateTime.Parse(dtLastDownloaded);
+                        lastDateDownloaded = DateTime.Parse(dtLastDownloaded, null, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
                     }
 
                     // if file doesn't exist here, then download

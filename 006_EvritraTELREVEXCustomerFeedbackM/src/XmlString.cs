@@ -131,9 +131,8 @@ namespace Evritra.TELREVEX.CustomerFeedback.Manager
                     // because XML data may not be an empty string.
                     if (!string.IsNullOrEmpty(pair.Key) && !string.IsNullOrEmpty(pair.Value))
                     {
-                        // Any data to be written to the xml string must be
-                        // escaped otherwise the xml string will be malformed.
-                        writer.WriteElementString(pair.Key, SecurityElement.Escape(pair.Value));
+                        // WriteElementString escapes the data, so the xml string stays well formed.
+                        writer.WriteElementString(pair.Key, pair.Value);
                     }
                 }
             }
