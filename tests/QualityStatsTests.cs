@@ -274,5 +274,19 @@ namespace Evritra.Tests
             string secondSession = (string)WaitForPosts("qsuite", Marked(second), 1).Single().Element("eVar15");
             Assert.NotEqual(firstSession, secondSession);
         }
+
+        [Fact]
+        public void DefaultOptInFollowsTheUsersRegion()
+        {
+            string saved = Environment.GetEnvironmentVariable("LC_ALL");
+            try
+            {
+                Environment.SetEnvironmentVariable("LC_ALL", "de_DE.UTF-8");
+                Assert.False(EvritraQualityStats.GetDefaultOptInState());
+                Environment.SetEnvironmentVariable("LC_ALL", "en_US.UTF-8");
+                Assert.True(EvritraQualityStats.GetDefaultOptInState());
+            }
+            finally { Environment.SetEnvironmentVariable("LC_ALL", saved); }
+        }
     }
 }
