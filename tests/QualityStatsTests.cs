@@ -187,6 +187,8 @@ namespace Evritra.Tests
                 Assert.Equal(16, WaitForCache("QSCancel", 16));
             });
 
+            // The workers leave the list that Cancel walks after they have cached, without a lock.
+            Thread.Sleep(500);
             stats.Cancel();
             stats.LogEvent(200, new[] { new eVarElement(30, marker) });
             // The transmitter rests after the record at index 10, sees the cancel and stops.

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Web.Script.Serialization;
 using Evritra.TELREVEX.CustomerFeedback.Manager;
 using Microsoft.Win32;
@@ -26,6 +27,10 @@ namespace Evritra.Tests
 
         static TestEnv()
         {
+            // Mono's HttpWebRequest.GetResponse waits for work queued on the thread pool, and each
+            // QualityStats event runs on a pool thread that may download (Initialize): with the pool's
+            // slow thread injection a burst of events would stall for seconds.
+            ThreadPool.SetMinThreads(64, 64);
             Directory.CreateDirectory(Logs);
             // The runner starts in bin/; QualityStats keeps its system folder under the current one.
             Directory.SetCurrentDirectory(Home);
