@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.IO;
 using System.Xml;
-using System.Security;
 
 namespace Evritra.TELREVEX.CustomerFeedback.Manager
 {
