@@ -47,7 +47,7 @@ namespace Evritra.Tests
         public void ApplicationAndObjectListsFilterEntries()
         {
             string viaHelper = Unique("helper"), direct = Unique("direct");
-            // Through a helper the calling frame is CLog itself; a direct write names this class.
+            // Through a helper or directly, the calling frame is this class, not CLog.
             CLog.writeInformation(viaHelper, "T", 0, null, null);
             CLog.write(LogLevel.Information, direct, "T", 0, null, null);
 
@@ -55,10 +55,21 @@ namespace Evritra.Tests
             Assert.Contains(direct, TestEnv.Log("all.log"));
             Assert.DoesNotContain(viaHelper, TestEnv.Log("allow-app.log"));
             Assert.DoesNotContain(viaHelper, TestEnv.Log("exclude-app.log"));
-            Assert.Contains(viaHelper, TestEnv.Log("allow-object.log"));
+            Assert.DoesNotContain(viaHelper, TestEnv.Log("allow-object.log"));
             Assert.DoesNotContain(direct, TestEnv.Log("allow-object.log"));
-            Assert.DoesNotContain(viaHelper, TestEnv.Log("exclude-object.log"));
+            Assert.Contains(viaHelper, TestEnv.Log("exclude-object.log"));
             Assert.Contains(direct, TestEnv.Log("exclude-object.log"));
+            Assert.Contains("<Frame(0) <Evritra.Tests.LoggingTests.Void ApplicationAndObjectListsFilterEntries()>", TestEnv.Log("all.log"));
+        }
+
+        [Fact]
+        public void LoadingAgainRevertsToTheSavedConfiguration()
+        {
+            var config = new CLogConfig();
+            Assert.True(config.load());
+            int outputs = config.data.outputData.Count;
+            Assert.True(config.load());
+            Assert.Equal(outputs, config.data.outputData.Count);
         }
 
         [Fact]
@@ -85,7 +96,7 @@ namespace Evritra.Tests
             string text = Unique("admin");
             CLog.writeError(text, "T", 0);
             var digits = new CLogData { Level = LogLevel.Warning, Log = "4711" };
-            new CLogOutputWinEvent().write(digits, "Numbered");
+            Assert.True(new CLogOutputWinEvent().write(digits, "Numbered"));
 
             // Mono's local event log puts sources named with a "/" into its Application log.
             using (var log = new EventLog("Application"))

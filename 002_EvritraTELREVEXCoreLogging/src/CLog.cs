@@ -71,10 +71,11 @@ namespace Evritra.TELREVEX.Core.Logging
                 data.Time =  DateTime.Now;
                 if(stackTrace == null)
                 {
-                   // Skipping one frame makes frame 0 the caller of this method, and true asks for
-                   // file and line information. When the call comes through a helper such as
-                   // writeError, frame 0 is that helper, so object filters see the type CLog.
-                   stackTrace  = new StackTrace(1, true);
+                   // Frame 0 is the first caller outside CLog, so a call through a helper such as
+                   // writeError names the real caller; true asks for file and line information.
+                   int skipFrames = 1;
+                   while(new StackFrame(skipFrames).GetMethod()?.DeclaringType == typeof(CLog)) skipFrames++;
+                   stackTrace  = new StackTrace(skipFrames, true);
                 }
                 data.StackTrace = stackTrace;
                 data.ProcessID = Process.GetCurrentProcess().Id;

@@ -65,6 +65,7 @@ namespace Evritra.TELREVEX.Core.Logging
             bool bRet = false;
             try
             {
+                m_LogConfigData.outputData.Clear();
                 string AppName = m_ApplicationName;
 
                 // The key uses the process name up to its first dot; for example "MyApp.vshost"
@@ -103,72 +104,75 @@ namespace Evritra.TELREVEX.Core.Logging
                     {
                         RegistryKey subkey;
                         subkey = Registry.LocalMachine.OpenSubKey(UsedKeyName + @"\" + ouput, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.QueryValues | RegistryRights.EnumerateSubKeys);
-                        object regres;
-                        
-                        // Outputs that lack Enabled or are disabled are skipped, so outputData
-                        // holds only enabled entries. Missing values keep their defaults, such as
-                        // Type 0 or Detail 0.
-                        regres = subkey.GetValue(m_Enabled, null);
-                        if (regres != null)
+                        using (subkey)
                         {
-                            bool bEnabled = Convert.ToBoolean(regres, CultureInfo.InvariantCulture);
-                            if (true == bEnabled) // only get the enabled stuff
-                            { 
-                                CLogConfigOutputData tempdata = new CLogConfigOutputData();
-                                tempdata.Enabled = bEnabled;
-                                regres = subkey.GetValue(m_Target, null);
-                                if (regres != null)
-                                {
-                                    tempdata.Target = (string)regres;
-                                }
-                                regres = subkey.GetValue(m_AllowApplications, null);
-                                if (regres != null) 
-                                {
-                                    // List values must be multi-string. Any other kind throws in
-                                    // the cast, which ends the loop; the outputs already added are
-                                    // kept.
-                                    tempdata.AllowApplications =(string[]) regres;
-                                }
-                                regres = subkey.GetValue(m_ExcludeApplications, null);
-                                if (regres != null)
-                                {
-                                    tempdata.ExcludeApplications = (string[])regres;
-                                }
-                                regres = subkey.GetValue(m_AllowObjects, null);
-                                if (regres != null)
-                                {
-                                    tempdata.AllowObjects = (string[])regres;
-                                }
-                                regres = subkey.GetValue(m_ExcludeObjects, null);
+                            object regres;
+                        
+                            // Outputs that lack Enabled or are disabled are skipped, so outputData
+                            // holds only enabled entries. Missing values keep their defaults, such as
+                            // Type 0 or Detail 0.
+                            regres = subkey.GetValue(m_Enabled, null);
+                            if (regres != null)
+                            {
+                                bool bEnabled = Convert.ToBoolean(regres, CultureInfo.InvariantCulture);
+                                if (true == bEnabled) // only get the enabled stuff
+                                { 
+                                    CLogConfigOutputData tempdata = new CLogConfigOutputData();
+                                    tempdata.Enabled = bEnabled;
+                                    regres = subkey.GetValue(m_Target, null);
+                                    if (regres != null)
+                                    {
+                                        tempdata.Target = (string)regres;
+                                    }
+                                    regres = subkey.GetValue(m_AllowApplications, null);
+                                    if (regres != null) 
+                                    {
+                                        // List values must be multi-string. Any other kind throws in
+                                        // the cast, which ends the loop; the outputs already added are
+                                        // kept.
+                                        tempdata.AllowApplications =(string[]) regres;
+                                    }
+                                    regres = subkey.GetValue(m_ExcludeApplications, null);
+                                    if (regres != null)
+                                    {
+                                        tempdata.ExcludeApplications = (string[])regres;
+                                    }
+                                    regres = subkey.GetValue(m_AllowObjects, null);
+                                    if (regres != null)
+                                    {
+                                        tempdata.AllowObjects = (string[])regres;
+                                    }
+                                    regres = subkey.GetValue(m_ExcludeObjects, null);
 
-                                if (regres != null) 
-                                {
-                                     tempdata.ExcludeObjects = (string[])regres;
-                                }
-                                regres = subkey.GetValue(m_Detail, null);
-                                if (regres != null)
-                                {
-                                    // The value must fit a UInt32, as a DWORD does. Negative or
-                                    // larger numbers throw and end loading.
-                                    tempdata.Detail = (long)Convert.ToUInt32(regres, CultureInfo.InvariantCulture);
-                                }
-                                regres = subkey.GetValue(m_Type, null);
-                                if (regres != null) 
-                                {
-                                    tempdata.Type = (long)Convert.ToUInt32(regres, CultureInfo.InvariantCulture);
-                                }
-                                regres = subkey.GetValue(m_SeparateThreads, null);
-                                if (regres != null)
-                                {
-                                    tempdata.SeparateThreads = Convert.ToBoolean(regres, CultureInfo.InvariantCulture);
-                                }
-                                m_LogConfigData.outputData.Add(tempdata);
+                                    if (regres != null) 
+                                    {
+                                         tempdata.ExcludeObjects = (string[])regres;
+                                    }
+                                    regres = subkey.GetValue(m_Detail, null);
+                                    if (regres != null)
+                                    {
+                                        // The value must fit a UInt32, as a DWORD does. Negative or
+                                        // larger numbers throw and end loading.
+                                        tempdata.Detail = (long)Convert.ToUInt32(regres, CultureInfo.InvariantCulture);
+                                    }
+                                    regres = subkey.GetValue(m_Type, null);
+                                    if (regres != null) 
+                                    {
+                                        tempdata.Type = (long)Convert.ToUInt32(regres, CultureInfo.InvariantCulture);
+                                    }
+                                    regres = subkey.GetValue(m_SeparateThreads, null);
+                                    if (regres != null)
+                                    {
+                                        tempdata.SeparateThreads = Convert.ToBoolean(regres, CultureInfo.InvariantCulture);
+                                    }
+                                    m_LogConfigData.outputData.Add(tempdata);
 
-                                // Returns true when at least one enabled output was loaded.
-                                bRet = true;
-                            } // if enabled
+                                    // Returns true when at least one enabled output was loaded.
+                                    bRet = true;
+                                } // if enabled
 
-                        } // null
+                            } // null
+                        }
                     } // foreach output
                 } // null (application)
             }

@@ -21,8 +21,8 @@ namespace Evritra.TELREVEX.Core.Logging
         /// </summary>
         public CLogConfigData()
         {          
-            // The list starts empty. load appends to it, so loading twice on one instance
-            // duplicates entries.
+            // The list starts empty. load clears it before reading, so loading again reverts to
+            // the saved configuration.
             m_LogConfigOutputDataList = new Collection<CLogConfigOutputData>();  
             m_LogConfigOutputDataList.Clear();
         }

@@ -71,9 +71,9 @@ namespace Evritra.TELREVEX.Core.Logging
             bool bRet = false;
             if(data != null && target != null)
             {
+                FileStream fs = null;
                 try
                 {
-                    FileStream fs = null;
                     try
                     {
                         // The existing file is opened first so the byte order mark is written only
@@ -180,6 +180,13 @@ namespace Evritra.TELREVEX.Core.Logging
                 }
                 catch(System.Exception e)
                 {
+                }
+                finally
+                {
+                    if(fs != null)
+                    {
+                        fs.Close();
+                    }
                 }
             }
             return bRet;

@@ -155,6 +155,7 @@ namespace Evritra.TELREVEX.Core.Logging
                                                                                  data.Buffer);
                                                break;
                 }
+                bRet = true;
             }
             catch(System.ArgumentException e)
             {

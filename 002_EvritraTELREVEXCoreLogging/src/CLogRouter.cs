@@ -25,8 +25,8 @@ namespace Evritra.TELREVEX.Core.Logging
         /// </summary>
         public CLogRouter()
         {
-            // Exceptions are swallowed, so construction never throws. A failed load leaves no
-            // outputs.
+            // Exceptions are swallowed, so construction never throws. A failed load or start
+            // leaves no outputs.
             try
             {
                 m_LogConfig = new CLogConfig();
@@ -49,6 +49,8 @@ namespace Evritra.TELREVEX.Core.Logging
             }
             catch(Exception e)
             {
+                m_LogConfig = new CLogConfig();
+                m_Outputs = new Collection<ILogOutput>();
             }
         }
 
