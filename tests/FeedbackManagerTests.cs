@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Globalization;
 using System.Linq;
+using System.Net;
+using System.Threading;
 using System.Xml.Linq;
 using Evritra.TELREVEX.CustomerFeedback.Manager;
 using Microsoft.Win32;
@@ -72,8 +75,10 @@ namespace Evritra.Tests
             omnitureEvent["timestamp"] = "03/04/2021 05:06:07";
             CustomerFeedbackManager.LogEvent(Omniture, omnitureEvent);
             CustomerFeedbackManager.LogEvent("Evritra.NoSuchConsumer", Event(unknownUrl, "c"));
-            // An entry that names no consumer goes to the default one.
-            byte[] data = CompressedString.Compress(XmlString.FromDictionary(Event(defaultUrl, "d")));
+            // An entry that names no consumer goes to the default one; one without events is sent too.
+            var noConsumer = Event(defaultUrl, "d");
+            noConsumer.Remove("events");
+            byte[] data = CompressedString.Compress(XmlString.FromDictionary(noConsumer));
             EventLog.WriteEntry(TestEnv.FeedbackLog, "no consumer", EventLogEntryType.Information, 0, 0, data);
 
             CustomerFeedbackManager.UploadEvents();
@@ -110,6 +115,57 @@ namespace Evritra.Tests
         }
 
         [Fact]
+        public void ModeEventsGetTodaysDateInOneFormatUnderAnyCulture()
+        {
+            string url = "http://mode.example/" + Guid.NewGuid().ToString("N");
+            var modeEvent = Event(url, "m");
+            modeEvent["eVar2"] = "Y";
+            CustomerFeedbackManager.LogEvent(InnovApps, modeEvent);
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try { CustomerFeedbackManager.UploadEvents(); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
+            Assert.Equal(DateTime.UtcNow.ToString("MM'/'dd'/'yyyy"), (string)XElement.Parse(TestEnv.PostsTo(url).Single()).Element("eVar6"));
+        }
+
+        [Fact]
+        public void ConsumersKeepTheLastPostDateTheyAreGiven()
+        {
+            var consumers = new Consumers();
+            foreach (string name in new[] { InnovApps, Omniture })
+            {
+                ICustomerFeedbackConsumer consumer = consumers[name];
+                DateTime before = consumer.LastPostDate, later = before.AddMinutes(7);
+                consumer.LastPostDate = later;
+                try { Assert.Equal(later, consumer.LastPostDate); }
+                finally { consumer.LastPostDate = before; }
+            }
+        }
+
+        [Fact]
+        public void DownloaderAsksAfreshOnEachCall()
+        {
+            string dir = Path.Combine(TestEnv.WebRoot, "files.example");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "f.txt"), "content");
+            var uri = new Uri("http://files.example/f.txt");
+            string target = Path.Combine(TestEnv.Home, "downloads");
+            var downloader = new FileDownloadHttp(null);
+
+            // Repeated checks give their connections back.
+            for (int i = 0; i < 4; i++)
+            {
+                var check = System.Threading.Tasks.Task.Run(() => downloader.DateLastModified(uri));
+                Assert.True(check.Wait(10000), "the check stalled");
+                Assert.NotNull(check.Result);
+            }
+            // A date given for one call does not make the next, plain one conditional.
+            Assert.Equal(HttpStatusCode.NotModified, downloader.DownloadFile(uri, DateTime.UtcNow.AddDays(1), target, true).HttpStatus);
+            Assert.Equal(HttpStatusCode.OK, downloader.DownloadFile(uri, target, true).HttpStatus);
+            Assert.Equal("content", File.ReadAllText(target + "\\f.txt"));
+        }
+
+        [Fact]
         public void SubscriptionFromTheServerEndsUpInTheRegistry()
         {
             string dir = Path.Combine(TestEnv.WebRoot, "download.example", "metrics");
@@ -121,6 +177,8 @@ namespace Evritra.Tests
                 "</AppList></MetricCollectionSubscription>");
 
             Assert.True(CustomerFeedbackManager.DownloadSubscriptionFile());
+            // Fetched over TLS: the stub server made a certificate for the host.
+            Assert.True(File.Exists(Path.Combine(TestEnv.Home, "..", "certs", "download.example.crt")));
             MetricCollectionSubscription subscription = CustomerFeedbackManager.ReadSubscriptionFile();
             Assert.Equal(2, subscription.AppList.Length);
             CustomerFeedbackManager.PopluateRegistry(subscription);

@@ -19,7 +19,7 @@ namespace Evritra.TELREVEX.CustomerFeedback.InnovApps
         // ***********************
         #region          --- PRIVATE MEMBERS ---
         private const string REQUEST_METHOD = "POST";
-        private const string REQUEST_CONTENT_TYPE = "text/xml; encoding='utf-8'";
+        private const string REQUEST_CONTENT_TYPE = "text/xml; charset=utf-8";
         /// <summary>
         /// The timeout is in milliseconds, so 30000 is 30 seconds.
         /// </summary>
@@ -148,9 +148,10 @@ namespace Evritra.TELREVEX.CustomerFeedback.InnovApps
             set
             {
                 // The round-trip "o" format with the invariant culture keeps the value readable by
-                // TryParse on any locale. The setter does not refresh the cached value, and it
-                // writes under HKLM.
+                // TryParse on any locale. The setter refreshes the cached value, and it writes
+                // under HKLM.
                 Write(LAST_POST_DATE, value.ToString("o", CultureInfo.InvariantCulture), false);
+                _lastPostDate = value;
             }
         }
 

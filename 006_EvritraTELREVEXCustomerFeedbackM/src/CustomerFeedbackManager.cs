@@ -36,8 +36,8 @@ namespace Evritra.TELREVEX.CustomerFeedback.Manager
 
 
         private static readonly string SubscriptionFileName = "MetricCollectionSubscription.xml";
-        private static readonly string ProdSubscriptionFileUrl = @"http://download.example/metrics/" + SubscriptionFileName;
-        private static readonly string TestSubscriptionFileUrl = @"http://download.example/metrics/Test/" + SubscriptionFileName;
+        private static readonly string ProdSubscriptionFileUrl = @"https://download.example/metrics/" + SubscriptionFileName;
+        private static readonly string TestSubscriptionFileUrl = @"https://download.example/metrics/Test/" + SubscriptionFileName;
 
         private static readonly string MetricCollectionSubscriptionLastDownloadedDate = "SubscriptionLastDownloaded";
 
@@ -167,11 +167,13 @@ namespace Evritra.TELREVEX.CustomerFeedback.Manager
                                 if (!String.IsNullOrEmpty(assemblyName))
                                 {
                                     ICustomerFeedbackConsumer consumer = consumers[assemblyName];
-                                    Log.writeInformation("consumer = " + consumer ?? "null", "UploadEvents");
+                                    Log.writeInformation("consumer = " + ((object)consumer ?? "null"), "UploadEvents");
 
                                     if (consumer != null)
                                     {
-                                        Log.writeInformation("Using event" + eventData["events"], "UploadEvents");
+                                        string events;
+                                        eventData.TryGetValue("events", out events);
+                                        Log.writeInformation("Using event" + events, "UploadEvents");
                                         lastPostDate = consumer.LastPostDate;
                                         Log.writeInformation("lastPostDate = " + lastPostDate.ToString(), "UploadEvents");
 
@@ -225,7 +227,7 @@ namespace Evritra.TELREVEX.CustomerFeedback.Manager
                     {
                         // Now EVar6 is used to hold date, and previously used as a placeholder.  Update to current date.
                         // This should only occur on immediate upload.  Submitting via a batched event submission will not update this property.
-                        eventData[eVar6] = DateTime.UtcNow.ToString("MM/dd/yyyy");
+                        eventData[eVar6] = DateTime.UtcNow.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
                     }
                 }
             }
@@ -306,9 +308,7 @@ namespace Evritra.TELREVEX.CustomerFeedback.Manager
             if (File.Exists(subscriptionFile))
             {
                 // deserialize
-                TextReader textReader = new StreamReader(subscriptionFile);
-
-                if (textReader != null)
+                using (TextReader textReader = new StreamReader(subscriptionFile))
                 {
                     XmlSerializer xmlSerializer = new XmlSerializer(typeof(MetricCollectionSubscription));
 
@@ -461,6 +461,7 @@ namespace Evritra.TELREVEX.CustomerFeedback.Manager
                         if (reportSuiteKey != null)
                         {
                             CreateReportSuiteSettingsTree(reportSuiteKey, reportSuite.SettingList);
+                            reportSuiteKey.Close();
                         }
 
                     }

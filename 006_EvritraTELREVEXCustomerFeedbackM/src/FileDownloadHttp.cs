@@ -106,7 +106,14 @@ namespace Evritra.TELREVEX.CustomerFeedback.Manager
 
             m_lastModified = lastModified;
 
-            return DownloadFiles(uris, downloadDir);
+            try
+            {
+                return DownloadFiles(uris, downloadDir);
+            }
+            finally
+            {
+                m_lastModified = null;
+            }
         }
 
         /// <summary>
@@ -124,7 +131,14 @@ namespace Evritra.TELREVEX.CustomerFeedback.Manager
         {
             m_lastModified = lastModified;
 
-            return DownloadFile(uri, downloadDir, deleteExsitingFile);
+            try
+            {
+                return DownloadFile(uri, downloadDir, deleteExsitingFile);
+            }
+            finally
+            {
+                m_lastModified = null;
+            }
         }
 
         /// <summary>
@@ -176,6 +190,13 @@ namespace Evritra.TELREVEX.CustomerFeedback.Manager
             {
                 Log.writeException("General Exception occurred in", "DateLastModified", ex);
                 retVal = null;
+            }
+            finally
+            {
+                if (httpResponse != null)
+                {
+                    httpResponse.Close();
+                }
             }
 
             return retVal;
@@ -236,13 +257,20 @@ namespace Evritra.TELREVEX.CustomerFeedback.Manager
             catch (WebException webExs)
             {
                 var hResp = (HttpWebResponse)webExs.Response;
-                fileDownloadInfo.HttpStatus = hResp.StatusCode;
+                fileDownloadInfo.HttpStatus = (hResp != null) ? hResp.StatusCode : HttpStatusCode.ExpectationFailed;
 
             }
             catch (Exception exs)
             {
                 Log.writeException("General Exception in", "DownloadFile", exs); 
                 fileDownloadInfo.HttpStatus = HttpStatusCode.ExpectationFailed;
+            }
+            finally
+            {
+                if (fileDownloadResponse != null)
+                {
+                    fileDownloadResponse.Close();
+                }
             }
 
             return fileDownloadInfo;
@@ -321,7 +349,7 @@ namespace Evritra.TELREVEX.CustomerFeedback.Manager
             {
                 var hResponse = (HttpWebResponse)webEx.Response;
                
-                fileDownloadInfo.HttpStatus = hResponse.StatusCode;
+                fileDownloadInfo.HttpStatus = (hResponse != null) ? hResponse.StatusCode : HttpStatusCode.ExpectationFailed;
             }
             catch (IOException ioEx)
             {
@@ -388,7 +416,12 @@ namespace Evritra.TELREVEX.CustomerFeedback.Manager
             {
                 var hResponse = (HttpWebResponse)webEx.Response;
 
-                fileDownloadInfo.HttpStatus = hResponse.StatusCode;
+                fileDownloadInfo.HttpStatus = (hResponse != null) ? hResponse.StatusCode : HttpStatusCode.ExpectationFailed;
+
+                if (hResponse != null)
+                {
+                    hResponse.Close();
+                }
 
                 if (fileDownloadInfo.HttpStatus != HttpStatusCode.NotModified ||
                     !fileDownloadInfo.HttpStatus.HasValue)

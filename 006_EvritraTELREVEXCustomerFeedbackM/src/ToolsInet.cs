@@ -61,12 +61,23 @@ namespace Evritra.TELREVEX.CustomerFeedback.Manager
             catch (WebException ex)
             {
                 Log.writeException("WebException in", "IsWebResourceAvailable", ex);
+                if (ex.Response != null)
+                {
+                    ex.Response.Close();
+                }
                 result = false; // forbidden
             }
             catch (Exception ex)
             {
                 Log.writeException("General Exception in", "IsWebResourceAvailable", ex);
                 result = false;
+            }
+            finally
+            {
+                if (resp != null)
+                {
+                    resp.Close();
+                }
             }
 
             return result;

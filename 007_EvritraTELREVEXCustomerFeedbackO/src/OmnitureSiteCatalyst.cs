@@ -15,7 +15,7 @@ namespace Evritra.TELREVEX.CustomerFeedback.OmnitureSiteCatalyst
     public class OmnitureSiteCatalyst : ICustomerFeedbackConsumer
     {
         private const string REQUEST_METHOD = "POST";
-        private const string REQUEST_CONTENT_TYPE = "text/xml; encoding='utf-8'";
+        private const string REQUEST_CONTENT_TYPE = "text/xml; charset=utf-8";
         private const int REQUEST_TIMEOUT = 30000;
         private const string REQUEST_XML_ROOT = "request";
         private const string SERVER_URL_KEY = "serverUrl";
@@ -47,9 +47,7 @@ namespace Evritra.TELREVEX.CustomerFeedback.OmnitureSiteCatalyst
                         // next read parses instead of failing again.
                         LastPostDate = date = DateTime.Now;
                     }
-                    // The cache is set only here; the setter writes the registry but leaves the
-                    // cached value untouched, so later reads keep returning the first value
-                    // loaded.
+                    // The setter keeps the cache in step with the registry.
                     _lastPostDate = date;
                 }
                 return _lastPostDate.Value;
@@ -59,6 +57,7 @@ namespace Evritra.TELREVEX.CustomerFeedback.OmnitureSiteCatalyst
                 // The round-trip "o" format with invariant culture keeps the stored text parseable
                 // under any machine locale.
                 Write(LAST_POST_DATE, value.ToString("o", CultureInfo.InvariantCulture), false);
+                _lastPostDate = value;
             }
         }
 
