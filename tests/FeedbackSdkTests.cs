@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Evritra.TELREVEX.CustomerFeedback.Manager;
 using Evritra.TELREVEX.CustomerFeedbackSDK;
 using Microsoft.Win32;
@@ -82,6 +84,20 @@ namespace Evritra.Tests
             string errors = TestEnv.Log("errors.log");
             Assert.Contains("Metric logging method has a null or empty agrument\"> <While performing task: \"LogAlert\">", errors);
             Assert.Contains("Metric Event: LogWERActivity has null or empty agrument", errors);
+        }
+
+        [Fact]
+        public void TimestampHasOneFormatUnderAnyCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Dictionary<string, string> stored = Stored(() => Agent(true).LogSearchActivity("when"));
+                DateTime sent = DateTime.ParseExact(stored["timestamp"], "MM/dd/yyyy hh:mm:ss tt", CultureInfo.InvariantCulture);
+                Assert.True(Math.Abs((DateTime.UtcNow - sent).TotalMinutes) < 5);
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         [Fact]

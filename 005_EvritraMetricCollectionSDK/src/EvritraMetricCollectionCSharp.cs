@@ -255,7 +255,7 @@ namespace Evritra.MetricCollectionSDK
 
             // Two clock reads may straddle midnight, so the date in eVar4 and the timestamp can
             // differ.
-            string dt =  DateTime.UtcNow.ToString("MM/dd/yyyy HH:mm:ss tt");
+            string dt =  DateTime.UtcNow.ToString("MM/dd/yyyy hh:mm:ss tt", System.Globalization.CultureInfo.InvariantCulture);
             var date = DateTime.UtcNow;
             String adobeFormat = date.ToString("yyyy-MM-dd");
 

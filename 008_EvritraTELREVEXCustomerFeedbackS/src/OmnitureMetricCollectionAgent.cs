@@ -622,9 +622,9 @@ namespace Evritra.TELREVEX.CustomerFeedbackSDK
             //The pagename will be eventually set on the server side for the different AppName
             eventData[Constants.pageName] = AppName;
 
-            // This is UTC. The pattern has a 24-hour hour together with an AM/PM marker, for
-            // example "03/14/2015 15:04:05 PM".
-            eventData[Constants.timestamp] = DateTime.UtcNow.ToString("MM/dd/yyyy HH:mm:ss tt"); ;
+            // This is UTC on a 12-hour clock with an AM/PM marker, in the same form on every
+            // machine, for example "03/14/2015 03:04:05 PM".
+            eventData[Constants.timestamp] = DateTime.UtcNow.ToString("MM/dd/yyyy hh:mm:ss tt", System.Globalization.CultureInfo.InvariantCulture); ;
 
             // The registry is re-read on every event, so the test switch can be flipped while the
             // app is running.
