@@ -21,7 +21,7 @@ namespace Evritra.Tests
         const string PolicyKey = @"HKEY_LOCAL_MACHINE\Software\Policies\Evritra\QualityStats";
         const string Subscription =
             "<QualityStatsSubscription><Settings><Setting Key=\"MaxMinutesBetweenPosts\">30</Setting></Settings><AppList>" +
-            "<App ReportSuiteId=\"qsuite\"><SettingList><Setting Key=\"LogToAdobe\">true</Setting><Setting Key=\"Color\">green</Setting></SettingList></App>" +
+            "<App ReportSuiteId=\"qsuite\"><SettingList><Setting Key=\"Color\">green</Setting></SettingList></App>" +
             "<App ReportSuiteId=\"qsuiteoff\" ReportUsageStatistics=\"false\" />" +
             "<App ReportSuiteId=\"qsuitesilent\"><SettingList><Setting Key=\"LogToAdobe\">false</Setting></SettingList></App>" +
             "</AppList></QualityStatsSubscription>";
@@ -144,6 +144,7 @@ namespace Evritra.Tests
             Assert.Equal("Normal", (string)logged.Element("priority"));
             Assert.Equal("QSSend", (string)logged.Element("eVar3"));
             Assert.Equal("1.0", (string)logged.Element("eVar5"));
+            Assert.Matches(@"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d[+-]\d\d:\d\d$", (string)logged.Element("eVar4"));
             Assert.Equal("qsuite", (string)logged.Element("reportSuiteID"));
             Assert.Matches("^[0-9a-f]{32}$", (string)logged.Element("eVar1"));
             Assert.Matches("^[0-9a-f]{32}$", (string)logged.Element("eVar15"));
@@ -173,6 +174,54 @@ namespace Evritra.Tests
         }
 
         [Fact]
+        public void AnEmptyCacheIndexLosesNoEvents()
+        {
+            var stats = Stats("QSIndex", "qsuite");
+            stats.Initialize();
+            WithServerDown(() =>
+            {
+                stats.LogEvent(1, new[] { new eVarElement(30, "one") });
+                stats.LogEvent(2, new[] { new eVarElement(30, "two") });
+                Assert.Equal(2, WaitForCache("QSIndex", 2));
+                // As a crash while the index was being written leaves it.
+                File.WriteAllText(Path.Combine(Path.GetDirectoryName(CacheFile("QSIndex")), "unsentIndex.txt"), "");
+                stats.LogEvent(3, new[] { new eVarElement(30, "three") });
+                Assert.Equal(3, WaitForCache("QSIndex", 3));
+            });
+        }
+
+        [Fact]
+        public void UnreadableSettingsLeaveNoLockHeld()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(CacheFile("QSLocks")));
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(CacheFile("QSLocks")), "UserSettings.xml"), "<QualityStatsUserSettings>");
+            Directory.CreateDirectory(SystemFolder("QSLocks"));
+            File.WriteAllText(Path.Combine(SystemFolder("QSLocks"), "Settings.xml"), "<QualityStatsSystemSettings>");
+            var stats = Stats("QSLocks", "qsuite");
+            stats.Initialize();
+            stats.AreMetricsEnabled();
+
+            // Another thread can still save the user's choice and initialise.
+            var other = new Thread(() => { stats.SetUserOptInState(false); Stats("QSLocks", "qsuite").Initialize(); });
+            other.Start();
+            Assert.True(other.Join(10000), "a settings lock was left held");
+        }
+
+        [Fact]
+        public void SettingTheChoiceFirstKeepsTheSession()
+        {
+            var stats = Stats("QSKeep", "qsuite");
+            stats.Initialize();
+            string marker = Guid.NewGuid().ToString("N");
+            stats.LogEvent(1, new[] { new eVarElement(30, marker) });
+            string session = (string)WaitForPosts("qsuite", Marked(marker), 1).Single().Element("eVar15");
+
+            Stats("QSKeep", "qsuite").SetUserOptInState(true);
+            string settings = File.ReadAllText(Path.Combine(Path.GetDirectoryName(CacheFile("QSKeep")), "UserSettings.xml"));
+            Assert.Contains(session, settings);
+        }
+
+        [Fact]
         public void CancelStopsTheCacheTransmitterAndKeepsWhatIsUnsent()
         {
             var stats = Stats("QSCancel", "qsuite");
@@ -187,8 +236,6 @@ namespace Evritra.Tests
                 Assert.Equal(16, WaitForCache("QSCancel", 16));
             });
 
-            // The workers leave the list that Cancel walks after they have cached, without a lock.
-            Thread.Sleep(500);
             stats.Cancel();
             stats.LogEvent(200, new[] { new eVarElement(30, marker) });
             // The transmitter rests after the record at index 10, sees the cancel and stops.

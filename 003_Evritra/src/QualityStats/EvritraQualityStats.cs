@@ -72,15 +72,14 @@ namespace Evritra.QualityStats
 
         private bool _initialized = false;
         /// <summary>
-        /// Static, so each new instance replaces the handle for every instance in the process. All
-        /// instances open the same named kernel object.
+        /// Static, and opened by the first instance in the process; every instance shares that
+        /// handle to the same named kernel object.
         /// </summary>
         private static Mutex _TransmitCacheLock = null;
         private static Mutex _InitializeLock = null;
         /// <summary>
         /// Holds workers that are still running, so Cancel can reach them. The completion handler
-        /// removes each worker, which means the list and Cancel can touch it from different
-        /// threads.
+        /// removes each worker from another thread, so every use of the list locks it.
         /// </summary>
         private readonly List<BackgroundWorker> _threadPool = null;
         private bool _userChangedSetting = false;
@@ -88,7 +87,7 @@ namespace Evritra.QualityStats
         /// Captured once in the constructor. A daylight-saving change later in a long-running
         /// process is not reflected in eVar4.
         /// </summary>
-        private string _currentTimeZoneOffset = "00:00:00";
+        private string _currentTimeZoneOffset = "+00:00";
         /// <summary>
         /// Never reset after Cancel sets it, because it is auto-reset. Only one Pause wakes on it
         /// and consumes the signal.
@@ -123,8 +122,8 @@ namespace Evritra.QualityStats
             // open and wait on the same named mutexes.
             System.Security.AccessControl.MutexAccessRule mutexRule = new System.Security.AccessControl.MutexAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null), System.Security.AccessControl.MutexRights.FullControl, System.Security.AccessControl.AccessControlType.Allow);
             mutexSecruity.AddAccessRule(mutexRule);
-            _InitializeLock = new Mutex(false, InitializeGuid, out mutexWasCreated, mutexSecruity);
-            _TransmitCacheLock = new Mutex(false, TransmitCacheGuid, out mutexWasCreated, mutexSecruity);
+            _InitializeLock = _InitializeLock ?? new Mutex(false, InitializeGuid, out mutexWasCreated, mutexSecruity);
+            _TransmitCacheLock = _TransmitCacheLock ?? new Mutex(false, TransmitCacheGuid, out mutexWasCreated, mutexSecruity);
 
             // Dump events if in debug mode
             if (debug)
@@ -244,11 +243,14 @@ namespace Evritra.QualityStats
         public Int32 Initialize()
         {
             Int32 returnValue = 0;
+            bool lockHeld = false;
 
             try
             {
                 // Blocks until no other process or instance is initialising. An
-                // AbandonedMutexException from a crashed holder falls through to the catch.
+                // AbandonedMutexException from a crashed holder falls through to the catch, with
+                // the mutex held.
+                lockHeld = true;
                 _InitializeLock.WaitOne();
 
                 if (!this._initialized)
@@ -297,6 +299,7 @@ namespace Evritra.QualityStats
                 }
 
                 _InitializeLock.ReleaseMutex();
+                lockHeld = false;
             }
             catch (Exception ex)
             {
@@ -304,10 +307,8 @@ namespace Evritra.QualityStats
             }
             finally
             {
-                // Mutexes are reentrant for their owner. If an exception skipped the release
-                // above, this acquires a second count and releases once, which leaves the first
-                // count still held.
-                if (_InitializeLock.WaitOne(0))
+                // Releases the mutex when an exception skipped the release above.
+                if (lockHeld)
                 {
                     _InitializeLock.ReleaseMutex();
                 }
@@ -318,13 +319,16 @@ namespace Evritra.QualityStats
 
         public void Cancel()
         {
-            Logger.Log(Logger.LogSeverity.Information, "Entering: {0}, {1} Threads need killing", "Cancel", _threadPool.Count);
-            // The count in the log line above is read before this null check.
-            if (_threadPool != null && _threadPool.Any())
+            lock (_threadPool)
             {
-                foreach (BackgroundWorker thread in _threadPool)
+                Logger.Log(Logger.LogSeverity.Information, "Entering: {0}, {1} Threads need killing", "Cancel", _threadPool.Count);
+                // The count in the log line above is read before this null check.
+                if (_threadPool != null && _threadPool.Any())
                 {
-                    thread.CancelAsync();
+                    foreach (BackgroundWorker thread in _threadPool)
+                    {
+                        thread.CancelAsync();
+                    }
                 }
             }
             // Signal that we are exiting so the threads stop trying to push data to Adobe
@@ -630,6 +634,7 @@ namespace Evritra.QualityStats
             catch (Exception ex)
             {
                 Logger.Log(Logger.LogSeverity.Information, "Exception occurred in DownloadSubscriptionFile {0}", ex.Message);
+                returnResult = FileDownloader.DownloadSubscriptionFileResult.Failed;
             }
            
             return returnResult;
@@ -659,6 +664,7 @@ namespace Evritra.QualityStats
             catch (Exception ex)
             {
                 Logger.Log(ex, "Exception occurred in DownloadSubscriptionFile");
+                returnResult = FileDownloader.DownloadSubscriptionFileResult.Failed;
             }
 
             return returnResult;
@@ -666,13 +672,13 @@ namespace Evritra.QualityStats
 
         private string GetCurrentTimeZoneOffset()
         {
-            string returnValue = "00:00:00";
+            string returnValue = "+00:00";
 
             TimeZone curTimeZone = System.TimeZone.CurrentTimeZone;
 
-            // TimeSpan.ToString formats the offset, for example "05:30:00" or "-05:00:00". No "+"
-            // sign is added for positive offsets.
-            returnValue = curTimeZone.GetUtcOffset(DateTime.Now).ToString();
+            // The offset with its sign, in hours and minutes, for example "+05:30" or "-05:00".
+            TimeSpan offset = curTimeZone.GetUtcOffset(DateTime.Now);
+            returnValue = (offset < TimeSpan.Zero ? "-" : "+") + offset.ToString(@"hh\:mm");
 
             return returnValue;
         }
@@ -691,9 +697,11 @@ namespace Evritra.QualityStats
                 worker.DoWork += new DoWorkEventHandler(backgroundTransmitter_DoWork);
                 worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(backgroundTransmitter_RunWorkerCompleted);
 
-                // Workers are added from the caller's thread and removed in RunWorkerCompleted,
-                // with no lock around the list.
-                _threadPool.Add(worker);
+                // Workers are added from the caller's thread and removed in RunWorkerCompleted.
+                lock (_threadPool)
+                {
+                    _threadPool.Add(worker);
+                }
 
                 // Send parameters to worker thread
                 worker.RunWorkerAsync(param);
@@ -741,9 +749,9 @@ namespace Evritra.QualityStats
                     // swallows the exception and the event is neither sent nor cached.
                     eventData[Constants.eVar15] = this._applicationSession.GetSessionId();
                     eventData[Constants.pageName] = AppName;
-                    // The timestamp is UTC on a 24-hour clock with an AM/PM suffix, for example
-                    // "03/07/2024 14:05:09 PM".
-                    eventData[Constants.timestamp] = DateTime.UtcNow.ToString("MM/dd/yyyy HH:mm:ss tt");
+                    // The timestamp is UTC on a 12-hour clock with an AM/PM suffix, for example
+                    // "03/07/2024 02:05:09 PM".
+                    eventData[Constants.timestamp] = DateTime.UtcNow.ToString("MM/dd/yyyy hh:mm:ss tt", System.Globalization.CultureInfo.InvariantCulture);
                     eventData[Constants.reportSuiteID] = ReportSuite;
                 }
 
@@ -773,7 +781,7 @@ namespace Evritra.QualityStats
             string curDateStr = curTime.ToString("yyyy-MM-dd");
 
             string addInfo = _currentTimeZoneOffset;
-            // Local time plus the fixed offset, for example "2024-03-07T14:05:09-05:00:00".
+            // Local time plus the fixed offset, for example "2024-03-07T14:05:09-05:00".
             string retVal = curDateStr + "T" + curTimeStr + addInfo;
             return retVal;
         }
@@ -842,7 +850,10 @@ namespace Evritra.QualityStats
                     {
                         // Runs on the thread that started the worker, or on a pool thread when
                         // there is no synchronisation context.
-                        _threadPool.Remove(me);
+                        lock (_threadPool)
+                        {
+                            _threadPool.Remove(me);
+                        }
                     }
                 }
             }
@@ -856,14 +867,15 @@ namespace Evritra.QualityStats
         {
             Logger.Log(Logger.LogSeverity.Information, "Entering: {0}", "backgroundTransmitter_DoWork");
             bool sentToAdobe = false;
+            ThreadPriority poolPriority = Thread.CurrentThread.Priority;
             try
             {
                 if (e != null)
                 {
                     // Obtain thread information
                     BackgroundWorker me = sender as BackgroundWorker;
-                    // Lowers this pool thread's priority for the rest of the work. The change is
-                    // not restored when the work ends.
+                    // Lowers this pool thread's priority for the rest of the work; it is restored
+                    // when the work ends.
                     Thread.CurrentThread.Priority = System.Threading.ThreadPriority.Lowest;
 
                     BackgroundWorkerParameters argument = e.Argument as BackgroundWorkerParameters;
@@ -935,18 +947,21 @@ namespace Evritra.QualityStats
             {
                 Logger.Log(Logger.LogSeverity.Information, "Exception occurred in {0}: {1}", ex.Source, ex.Message);
             }
+            finally
+            {
+                Thread.CurrentThread.Priority = poolPriority;
+            }
         }
 
         /// <summary>
-        /// Rewrites the per-user cache with the unsent remainder and then empties the list. When
-        /// draining the version-10 cache, the remainder also lands in the per-user cache.
+        /// Rewrites the cache being drained with the unsent remainder and then empties the list.
         /// </summary>
-        private void DumpEventsToCache(List<Dictionary<string, string>> cachedEvents)
+        private void DumpEventsToCache(IEventCacheProvider offlineCache, List<Dictionary<string, string>> cachedEvents)
         {
             try
             {
-                this._offlineCacheManager.ClearCache();
-                this._offlineCacheManager.AddEventsToCache(cachedEvents);
+                offlineCache.ClearCache();
+                offlineCache.AddEventsToCache(cachedEvents);
                 cachedEvents.Clear();
             }
             catch (Exception ex)
@@ -983,7 +998,7 @@ namespace Evritra.QualityStats
                                 {
                                     Logger.Log(Logger.LogSeverity.Information, "Thread aborting");
                                     sentSuccessful = false;
-                                    DumpEventsToCache(cachedEvents);
+                                    DumpEventsToCache(offlineCache, cachedEvents);
                                     break;
                                 }
 
@@ -999,7 +1014,7 @@ namespace Evritra.QualityStats
                                 else
                                 {
                                     // Events failed to transmit, Dump them back to the cache file.
-                                    DumpEventsToCache(cachedEvents);
+                                    DumpEventsToCache(offlineCache, cachedEvents);
                                     sentSuccessful = false;
                                     break;
                                 }
@@ -1016,7 +1031,7 @@ namespace Evritra.QualityStats
                                         Logger.Log(Logger.LogSeverity.Information, "Exiting because got thread kill event");
                                         // The records not yet sent go back to the cache.
                                         sentSuccessful = false;
-                                        DumpEventsToCache(cachedEvents);
+                                        DumpEventsToCache(offlineCache, cachedEvents);
                                         break;
                                     }
                                 }
@@ -1025,6 +1040,10 @@ namespace Evritra.QualityStats
                             catch (Exception)
                             {
                                 Logger.Log(Logger.LogSeverity.Information, "Exception Occurred while transmitting cache record {0}", i);
+                                // The records not yet sent, this one included, go back to the cache.
+                                sentSuccessful = false;
+                                DumpEventsToCache(offlineCache, cachedEvents);
+                                break;
                             }
                         }
                         if (sentSuccessful)
@@ -1088,11 +1107,9 @@ namespace Evritra.QualityStats
                 if (returnValue)
                 {
                     Dictionary<string,string> conf =  _subscriptionManager.GetSettings(reportSuite);
-                    if (conf != null && conf.Any())
+                    if (conf != null && conf.Any(x => x.Key.Equals("LogToAdobe", StringComparison.OrdinalIgnoreCase)))
                     {
-                        // If the report suite's settings exist, their LogToAdobe entry decides.
-                        // When that key is missing, TryParse of null gives false, so a non-empty
-                        // settings map without the key disables logging.
+                        // If the report suite's settings hold a LogToAdobe entry, it decides.
                         bool.TryParse(conf.FirstOrDefault(x => x.Key.Equals("LogToAdobe", StringComparison.OrdinalIgnoreCase)).Value, out returnValue);
                     }
                     else

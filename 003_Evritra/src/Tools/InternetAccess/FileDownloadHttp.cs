@@ -131,6 +131,11 @@ namespace Evritra.Tools.InternetAccess
 				Evritra.Tools.Logging.Logger.Log(Evritra.Tools.Logging.Logger.LogSeverity.Information, "Exception occurred: {0}", ex.Message);
 				lastModified = null;
 			}
+			finally {
+				if(fileDownloadResponse != null) {
+					fileDownloadResponse.Close();
+				}
+			}
 
 			return lastModified;
 		}
@@ -190,6 +195,11 @@ namespace Evritra.Tools.InternetAccess
 				// ExpectationFailed marks any local failure, since the server sent no status for
 				// it.
 				fileDownloadInfo.HttpStatus = System.Net.HttpStatusCode.ExpectationFailed;
+			}
+			finally {
+				if(fileDownloadResponse != null) {
+					fileDownloadResponse.Close();
+				}
 			}
 
 			return fileDownloadInfo;
@@ -344,6 +354,7 @@ namespace Evritra.Tools.InternetAccess
 							Evritra.Tools.Logging.Logger.Log(Evritra.Tools.Logging.Logger.LogSeverity.Information, "WebException other than NotModified or NotFound in RequestFile for file {0}", uri);
 						}
 					}
+					errorResponse.Close();
 				}
 				else {
 					Evritra.Tools.Logging.Logger.Log(Evritra.Tools.Logging.Logger.LogSeverity.Information, "Response from web request was {0}", webex.Response);

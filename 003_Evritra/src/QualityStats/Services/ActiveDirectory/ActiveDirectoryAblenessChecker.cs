@@ -10,6 +10,7 @@ namespace Evritra.QualityStats.Services.ActiveDirectory
     /// </summary>
     public class ActiveDirectoryAblenessChecker
     {
+        [ThreadStatic]
         private static ActiveDirectoryResults _result;
 
         /// <summary>
@@ -20,8 +21,7 @@ namespace Evritra.QualityStats.Services.ActiveDirectory
         {
             try
             {
-                // The result is held in a static field and replaced on every call, so concurrent
-                // callers can overwrite each other's result before it is returned.
+                // The result is held in a field of the calling thread and replaced on every call.
                 _result = new ActiveDirectoryResults();
                 var settingForLocalMachine = GetSettingForLocalMachine(settingName);
                 if (!string.IsNullOrEmpty(Convert.ToString(settingForLocalMachine)))

@@ -30,7 +30,7 @@ namespace Evritra.QualityStats.Services.ConversionManager
             {
                 // An empty or null location is rejected because every file path below is built
                 // from it.
-                throw new ArgumentNullException(fileLocation);
+                throw new ArgumentNullException("fileLocation");
             }
             _conversionFileCacheLocation = fileLocation;
             _conversionFileName = string.Format("{0}-{1}.xml", appName, appVersion);

@@ -76,14 +76,17 @@ namespace Evritra.QualityStats.Services.EventOfflineCache
         /// <param name="index"></param>
         public void UpdateIndexFile(int index)
         {
+            bool lockHeld = false;
             try
             {
+                lockHeld = true;
                 IndexLock.WaitOne();
                 using (var sw = File.CreateText(_indexFile))
                 {
                     sw.WriteLine(index);
                 }
                 IndexLock.ReleaseMutex();
+                lockHeld = false;
             }
             catch (Exception ex)
             {
@@ -91,10 +94,8 @@ namespace Evritra.QualityStats.Services.EventOfflineCache
             }
             finally
             {
-                // WaitOne(0) succeeds if this thread already owns the mutex, so this releases it
-                // when an exception skipped the normal release; otherwise it takes and releases it
-                // immediately.
-                if (IndexLock.WaitOne(0))
+                // Releases the mutex when an exception skipped the normal release.
+                if (lockHeld)
                 {
                     IndexLock.ReleaseMutex();
                 }
@@ -106,8 +107,10 @@ namespace Evritra.QualityStats.Services.EventOfflineCache
         /// </summary>
         private void UpdateCacheFile()
         {
+            bool lockHeld = false;
             try
             {
+                lockHeld = true;
                 UpdateCacheLock.WaitOne();
                 // Rewriting keeps only the first "index" events (see ReadEventsFromCache); it runs
                 // only when an index file exists, and ClearCache also deletes that index file.
@@ -118,6 +121,7 @@ namespace Evritra.QualityStats.Services.EventOfflineCache
                     AddEventsToCache(eventList);
                 } 
                 UpdateCacheLock.ReleaseMutex();
+                lockHeld = false;
             }
             catch (Exception ex)
             {
@@ -125,7 +129,7 @@ namespace Evritra.QualityStats.Services.EventOfflineCache
             }
             finally
             {
-                if (UpdateCacheLock.WaitOne(0))
+                if (lockHeld)
                 {
                     UpdateCacheLock.ReleaseMutex();
                 }
@@ -141,11 +145,13 @@ namespace Evritra.QualityStats.Services.EventOfflineCache
         {
             var result = false;
             var xml = string.Empty;
+            bool lockHeld = false;
             try
             {
                 if (eventData != null)
                 {
                     xml = XmlString.FromDictionary(eventData, REQUEST_XML_ROOT, false);
+                    lockHeld = true;
                     CacheLock.WaitOne();
                     // Compaction runs before the size check so sent events are dropped first,
                     // making room for the new one.
@@ -166,6 +172,7 @@ namespace Evritra.QualityStats.Services.EventOfflineCache
                         Logger.Log(Logger.LogSeverity.Information, "Cache is full");
                     }
                     CacheLock.ReleaseMutex();
+                    lockHeld = false;
                 }
                 else
                 {
@@ -178,7 +185,7 @@ namespace Evritra.QualityStats.Services.EventOfflineCache
             }
             finally
             {
-                if (CacheLock.WaitOne(0))
+                if (lockHeld)
                 {
                     CacheLock.ReleaseMutex();
                 }
@@ -195,12 +202,14 @@ namespace Evritra.QualityStats.Services.EventOfflineCache
         {
             var result = false;
             var xml = string.Empty;
+            bool lockHeld = false;
             try
             {
                 // Events are appended as a batch; an event that fails to convert is logged and
                 // skipped while the rest are still written.
                 if (eventList != null && eventList.Any())
                 {
+                    lockHeld = true;
                     CacheLock.WaitOne();
                     // Room is checked once for the whole batch, so a large batch can exceed the
                     // limit.
@@ -229,6 +238,7 @@ namespace Evritra.QualityStats.Services.EventOfflineCache
                         Logger.Log(Logger.LogSeverity.Information, "Cache is full");
                     }
                     CacheLock.ReleaseMutex();
+                    lockHeld = false;
                 }
                 else
                 {
@@ -241,7 +251,7 @@ namespace Evritra.QualityStats.Services.EventOfflineCache
             }
             finally
             {
-                if (CacheLock.WaitOne(0))
+                if (lockHeld)
                 {
                     CacheLock.ReleaseMutex();
                 }
@@ -258,6 +268,8 @@ namespace Evritra.QualityStats.Services.EventOfflineCache
             var result = new List<Dictionary<string, string>>();
             var hasIndex = false;
             var x = 0;
+            bool indexLockHeld = false;
+            bool cacheLockHeld = false;
             try
             {
                 if (File.Exists(_cacheFile))
@@ -266,20 +278,22 @@ namespace Evritra.QualityStats.Services.EventOfflineCache
                     // it.
                     if (!CacheTooBig())
                     {
+                        indexLockHeld = true;
                         IndexLock.WaitOne();
                         if (File.Exists(_indexFile))
                         {
-                            hasIndex = true;
                             using (var reader = new StreamReader(_indexFile))
                             {
                                 string index = ValidateInput(reader);
-                                // A missing or unparsable index leaves x at 0, which with an index
-                                // file present reads no events.
-                                int.TryParse(index, out x);
+                                // An empty or unparsable index counts as none, so every event is
+                                // read rather than none.
+                                hasIndex = int.TryParse(index, out x);
                             }
                         }
                         IndexLock.ReleaseMutex();
+                        indexLockHeld = false;
 
+                        cacheLockHeld = true;
                         CacheLock.WaitOne();
                         using (var sr = new StreamReader(_cacheFile))
                         {
@@ -304,6 +318,7 @@ namespace Evritra.QualityStats.Services.EventOfflineCache
                             }
                         }
                         CacheLock.ReleaseMutex();
+                        cacheLockHeld = false;
                     }
                     else
                     {
@@ -323,11 +338,11 @@ namespace Evritra.QualityStats.Services.EventOfflineCache
             }
             finally
             {
-                if (IndexLock.WaitOne(0))
+                if (indexLockHeld)
                 {
                     IndexLock.ReleaseMutex();
                 }
-                if (CacheLock.WaitOne(0))
+                if (cacheLockHeld)
                 {
                     CacheLock.ReleaseMutex();
                 }
@@ -340,8 +355,10 @@ namespace Evritra.QualityStats.Services.EventOfflineCache
         /// </summary>
         public void ClearCache()
         {
+            bool lockHeld = false;
             try
             {
+                lockHeld = true;
                 CacheLock.WaitOne();
                 if (File.Exists(_cacheFile))
                 {
@@ -354,6 +371,7 @@ namespace Evritra.QualityStats.Services.EventOfflineCache
                 }
                 CacheHasData = false;
                 CacheLock.ReleaseMutex();
+                lockHeld = false;
             }
             catch (Exception e)
             {
@@ -361,7 +379,7 @@ namespace Evritra.QualityStats.Services.EventOfflineCache
             }
             finally
             {
-                if (CacheLock.WaitOne(0))
+                if (lockHeld)
                 {
                     CacheLock.ReleaseMutex();
                 }

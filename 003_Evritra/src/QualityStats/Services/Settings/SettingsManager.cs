@@ -20,9 +20,8 @@ namespace Evritra.QualityStats.Services.Settings
 
 
         /// <summary>
-        /// The file is read lazily on the first get of any property. A setter that runs before any
-        /// get starts from defaults instead of loading. So the first save can write default values
-        /// over what the file held.
+        /// The file is read lazily on the first get or set of any property, so a save keeps the
+        /// values the file held.
         /// </summary>
         public string SessionID 
         {
@@ -39,7 +38,7 @@ namespace Evritra.QualityStats.Services.Settings
             set 
             {
                 if (_settings == null)
-                    _settings = new QualityStatsSettings();
+                    LoadSettings();
 
                 _settings.SessionInformation.SessionID = value;
                 SaveSettings();
@@ -61,7 +60,7 @@ namespace Evritra.QualityStats.Services.Settings
             set 
             {
                 if (_settings == null)
-                    _settings = new QualityStatsSettings();
+                    LoadSettings();
 
                 _settings.SessionInformation.SessionCreated = value;
                 SaveSettings();
@@ -83,7 +82,7 @@ namespace Evritra.QualityStats.Services.Settings
             set 
             {
                 if (_settings == null)
-                    _settings = new QualityStatsSettings();
+                    LoadSettings();
 
                 _settings.SessionInformation.LastEventLogged = value;
                 SaveSettings();
@@ -113,7 +112,7 @@ namespace Evritra.QualityStats.Services.Settings
             set
             {
                 if (_settings == null)
-                    _settings = new QualityStatsSettings();
+                    LoadSettings();
 
                 // Each set writes the whole file at once.
                 _settings.SubscriptionFileLastModified = value.ToString();
@@ -138,7 +137,7 @@ namespace Evritra.QualityStats.Services.Settings
             set
             {
                 if (_settings == null)
-                    _settings = new QualityStatsSettings();
+                    LoadSettings();
 
                 _settings.SubscriptionFileLastChecked = value.ToString();
                 SaveSettings();
@@ -152,7 +151,7 @@ namespace Evritra.QualityStats.Services.Settings
         {
             // Both null and empty folders are rejected, because the path must be combined with the
             // file name.
-            if (String.IsNullOrEmpty(qualityStatsDataFolder)) throw new ArgumentNullException(qualityStatsDataFolder);
+            if (String.IsNullOrEmpty(qualityStatsDataFolder)) throw new ArgumentNullException("qualityStatsDataFolder");
             _qualityStatsSettingsFile = Path.Combine(qualityStatsDataFolder, SettingsFileName);
         }
 

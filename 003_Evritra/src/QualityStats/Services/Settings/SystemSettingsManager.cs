@@ -45,7 +45,7 @@ namespace Evritra.QualityStats.Services.Settings
             // throws.
             if (string.IsNullOrEmpty(qualityStatsDataFolder))
             {
-                throw new ArgumentNullException(qualityStatsDataFolder);
+                throw new ArgumentNullException("qualityStatsDataFolder");
             }
 
             _qualityStatsSettingsFile = Path.Combine(qualityStatsDataFolder, SettingsFileName);
@@ -72,13 +72,12 @@ namespace Evritra.QualityStats.Services.Settings
                 DateTime.TryParse(dateString, out returnDateTime);
                 return returnDateTime;
             }
-            // Setting creates fresh settings if none were loaded, so saving then overwrites the
-            // other values in the file with defaults.
+            // Setting loads the file first if it was not loaded, so saving keeps the other values.
             set
             {
                 if (_settings == null)
                 {
-                    _settings = new QualityStatsSystemSettings();
+                    LoadSettings();
                 }
 
                 // Stored with the current culture's format and parsed back with the same culture;
@@ -108,7 +107,7 @@ namespace Evritra.QualityStats.Services.Settings
             {
                 if (_settings == null)
                 {
-                    _settings = new QualityStatsSystemSettings();
+                    LoadSettings();
                 }
 
                 _settings.SubscriptionFileLastChecked = value.ToString();
@@ -136,7 +135,7 @@ namespace Evritra.QualityStats.Services.Settings
             {
                 if (_settings == null)
                 {
-                    _settings = new QualityStatsSystemSettings();
+                    LoadSettings();
                 }
 
                 _settings.ConversionFileLastModified = value.ToString();
@@ -164,7 +163,7 @@ namespace Evritra.QualityStats.Services.Settings
             {
                 if (_settings == null)
                 {
-                    _settings = new QualityStatsSystemSettings();
+                    LoadSettings();
                 }
 
                 _settings.ConversionFileLastChecked = value.ToString();
@@ -181,18 +180,21 @@ namespace Evritra.QualityStats.Services.Settings
             bool settingsValid = false;
             _settings = new QualityStatsSystemSettings();
             StreamReader streamReader = null;
+            bool lockHeld = false;
 
             try
             {
                 // make sure the settings file exists.
                 if (File.Exists(_qualityStatsSettingsFile))
                 {
+                    lockHeld = true;
                     _SettingsLock.WaitOne();
                     var serializer = new XmlSerializer(typeof(QualityStatsSystemSettings));
                     streamReader = new StreamReader(_qualityStatsSettingsFile);
                     _settings = (QualityStatsSystemSettings)serializer.Deserialize(streamReader);
                     settingsValid = true;
                     _SettingsLock.ReleaseMutex();
+                    lockHeld = false;
                 }
 
                 // The cast result is never null in practice, but a null here falls back to
@@ -217,9 +219,7 @@ namespace Evritra.QualityStats.Services.Settings
                 }
 
                 // Releases the mutex if an exception skipped the release in the try block.
-                // WaitOne(0) takes the mutex again, so this is a net release only when it was
-                // still held.
-                if (_SettingsLock.WaitOne(0))
+                if (lockHeld)
                 {
                     _SettingsLock.ReleaseMutex();
                 }
@@ -234,11 +234,13 @@ namespace Evritra.QualityStats.Services.Settings
         private bool SaveSettings()
         {
             bool settingSaved = false;
+            bool lockHeld = false;
 
             try
             {
                 if (_settings != null)
                 {
+                    lockHeld = true;
                     _SettingsLock.WaitOne();
                     var serializer = new XmlSerializer(typeof(QualityStatsSystemSettings));
                     using (TextWriter writer = new StreamWriter(_qualityStatsSettingsFile))
@@ -247,6 +249,7 @@ namespace Evritra.QualityStats.Services.Settings
                     }
 
                     _SettingsLock.ReleaseMutex();
+                    lockHeld = false;
                 }
 
                 else
@@ -261,7 +264,7 @@ namespace Evritra.QualityStats.Services.Settings
             }
             finally
             {
-                if (_SettingsLock.WaitOne(0))
+                if (lockHeld)
                 {
                     _SettingsLock.ReleaseMutex();
                 }

@@ -39,7 +39,7 @@ namespace Evritra.QualityStats.Services.Settings
 
             if (string.IsNullOrEmpty(qualityStatsDataFolder))
             {
-                throw new ArgumentNullException(qualityStatsDataFolder);
+                throw new ArgumentNullException("qualityStatsDataFolder");
             }
 
             _qualityStatsSettingsFolder = qualityStatsDataFolder;
@@ -73,13 +73,12 @@ namespace Evritra.QualityStats.Services.Settings
 
                 return optIn;
             }
-            // Without a prior load, the new object's defaults overwrite any other values stored in
-            // the file.
+            // Without a prior load, the file is loaded first, so the other stored values are kept.
             set
             {
                 if (_settings == null)
                 {
-                    _settings = new QualityStatsUserSettings();
+                    LoadSettings();
                 }
 
                 _settings.UserOptedIn = value.ToString();
@@ -107,7 +106,7 @@ namespace Evritra.QualityStats.Services.Settings
             {
                 if (_settings == null)
                 {
-                    _settings = new QualityStatsUserSettings();
+                    LoadSettings();
                 }
 
                 _settings.SessionInformation.SessionID = value;
@@ -134,7 +133,7 @@ namespace Evritra.QualityStats.Services.Settings
             {
                 if (_settings == null)
                 {
-                    _settings = new QualityStatsUserSettings();
+                    LoadSettings();
                 }
 
                 _settings.SessionInformation.SessionCreated = value;
@@ -161,7 +160,7 @@ namespace Evritra.QualityStats.Services.Settings
             {
                 if (_settings == null)
                 {
-                    _settings = new QualityStatsUserSettings();
+                    LoadSettings();
                 }
 
                 _settings.SessionInformation.LastEventLogged = value;
@@ -178,18 +177,21 @@ namespace Evritra.QualityStats.Services.Settings
             bool settingsValid = false;
             _settings = new QualityStatsUserSettings();
             StreamReader streamReader = null;
+            bool lockHeld = false;
 
             try
             {
                 // make sure the settings file exists.
                 if (File.Exists(_qualityStatsSettingsFile))
                 {
+                    lockHeld = true;
                     _SettingsLock.WaitOne();
                     var serializer = new XmlSerializer(typeof(QualityStatsUserSettings));
                     streamReader = new StreamReader(_qualityStatsSettingsFile);
                     _settings = (QualityStatsUserSettings)serializer.Deserialize(streamReader);
                     settingsValid = true;
                     _SettingsLock.ReleaseMutex();
+                    lockHeld = false;
                 }
 
                 if (_settings == null)
@@ -211,9 +213,8 @@ namespace Evritra.QualityStats.Services.Settings
                     streamReader.Close();
                 }
 
-                // This catches the release the try block skipped on an exception; WaitOne(0)
-                // re-acquires, so only a still-held mutex ends up released.
-                if (_SettingsLock.WaitOne(0))
+                // This catches the release the try block skipped on an exception.
+                if (lockHeld)
                 {
                     _SettingsLock.ReleaseMutex();
                 }
@@ -229,11 +230,13 @@ namespace Evritra.QualityStats.Services.Settings
         private bool SaveSettings()
         {
             bool settingSaved = false;
+            bool lockHeld = false;
 
             try
             {
                 if (_settings != null)
                 {
+                    lockHeld = true;
                     _SettingsLock.WaitOne();
 
                     if (!Directory.Exists(_qualityStatsSettingsFolder))
@@ -249,6 +252,7 @@ namespace Evritra.QualityStats.Services.Settings
                     }
 
                     _SettingsLock.ReleaseMutex();
+                    lockHeld = false;
                 }
 
                 else
@@ -263,7 +267,7 @@ namespace Evritra.QualityStats.Services.Settings
             }
             finally
             {
-                if (_SettingsLock.WaitOne(0))
+                if (lockHeld)
                 {
                     _SettingsLock.ReleaseMutex();
                 }
