@@ -71,7 +71,8 @@ namespace Evritra.Tests
         static List<XElement> WaitForPosts(string suite, Func<XElement, bool> which, int count)
         {
             List<XElement> posts = null;
-            for (int i = 0; i < 100; i++)
+            // Up to 30 s: during a burst Mono's thread pool can start a worker seconds late.
+            for (int i = 0; i < 300; i++)
             {
                 posts = TestEnv.PostsTo(Url(suite)).Select(XElement.Parse).Where(which).ToList();
                 if (posts.Count >= count) break;
@@ -83,12 +84,25 @@ namespace Evritra.Tests
         static int WaitForCache(string app, int lines)
         {
             int count = 0;
-            for (int i = 0; i < 100 && count != lines; i++)
+            for (int i = 0; i < 300 && count != lines; i++)
             {
                 Thread.Sleep(100);
-                count = File.Exists(CacheFile(app)) ? File.ReadAllLines(CacheFile(app)).Length : 0;
+                count = File.Exists(CacheFile(app)) ? ReadShared(CacheFile(app)).Split('\n').Length - 1 : 0;
             }
             return count;
+        }
+
+        /// <summary>Reads a file without keeping the SDK from writing or deleting it meanwhile.</summary>
+        static string ReadShared(string path)
+        {
+            try
+            {
+                using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                {
+                    return reader.ReadToEnd();
+                }
+            }
+            catch (FileNotFoundException) { return ""; }
         }
 
         static void WithServerDown(Action action)
@@ -217,7 +231,7 @@ namespace Evritra.Tests
             string session = (string)WaitForPosts("qsuite", Marked(marker), 1).Single().Element("eVar15");
 
             Stats("QSKeep", "qsuite").SetUserOptInState(true);
-            string settings = File.ReadAllText(Path.Combine(Path.GetDirectoryName(CacheFile("QSKeep")), "UserSettings.xml"));
+            string settings = ReadShared(Path.Combine(Path.GetDirectoryName(CacheFile("QSKeep")), "UserSettings.xml"));
             Assert.Contains(session, settings);
         }
 
