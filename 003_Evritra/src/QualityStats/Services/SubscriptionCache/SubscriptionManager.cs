@@ -30,7 +30,7 @@ namespace Evritra.QualityStats.Services.SubscriptionCache
         {
             if (string.IsNullOrEmpty(fileLocation))
             {
-                throw new ArgumentNullException(fileLocation);
+                throw new ArgumentNullException("fileLocation");
             }
             _subscriptionFileFolder = fileLocation;
             _subscriptionFileAndPath = Path.Combine(fileLocation, SubscriptionFileName);
