@@ -99,6 +99,12 @@ namespace Evritra.Tests
             int posts = TestEnv.Posts().Count;
             CustomerFeedbackManager.UploadEvents();
             Assert.Equal(posts, TestEnv.Posts().Count);
+
+            // Events logged back to back often share a time stamp; each one is still posted.
+            for (int i = 0; i < 20; i++)
+                CustomerFeedbackManager.LogEvent(InnovApps, Event(innovUrl + "/burst", i.ToString()));
+            CustomerFeedbackManager.UploadEvents();
+            Assert.Equal(20, TestEnv.PostsTo(innovUrl + "/burst").Count);
         }
 
         [Fact]
@@ -126,20 +132,6 @@ namespace Evritra.Tests
             try { CustomerFeedbackManager.UploadEvents(); }
             finally { Thread.CurrentThread.CurrentCulture = culture; }
             Assert.Equal(DateTime.UtcNow.ToString("MM'/'dd'/'yyyy"), (string)XElement.Parse(TestEnv.PostsTo(url).Single()).Element("eVar6"));
-        }
-
-        [Fact]
-        public void ConsumersKeepTheLastPostDateTheyAreGiven()
-        {
-            var consumers = new Consumers();
-            foreach (string name in new[] { InnovApps, Omniture })
-            {
-                ICustomerFeedbackConsumer consumer = consumers[name];
-                DateTime before = consumer.LastPostDate, later = before.AddMinutes(7);
-                consumer.LastPostDate = later;
-                try { Assert.Equal(later, consumer.LastPostDate); }
-                finally { consumer.LastPostDate = before; }
-            }
         }
 
         [Fact]

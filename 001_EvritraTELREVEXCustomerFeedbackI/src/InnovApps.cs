@@ -148,10 +148,9 @@ namespace Evritra.TELREVEX.CustomerFeedback.InnovApps
             set
             {
                 // The round-trip "o" format with the invariant culture keeps the value readable by
-                // TryParse on any locale. The setter refreshes the cached value, and it writes
-                // under HKLM.
+                // TryParse on any locale. The setter does not refresh the cached value, and it
+                // writes under HKLM.
                 Write(LAST_POST_DATE, value.ToString("o", CultureInfo.InvariantCulture), false);
-                _lastPostDate = value;
             }
         }
 

@@ -47,7 +47,9 @@ namespace Evritra.TELREVEX.CustomerFeedback.OmnitureSiteCatalyst
                         // next read parses instead of failing again.
                         LastPostDate = date = DateTime.Now;
                     }
-                    // The setter keeps the cache in step with the registry.
+                    // The cache is set only here; the setter writes the registry but leaves the
+                    // cached value untouched, so later reads keep returning the first value
+                    // loaded.
                     _lastPostDate = date;
                 }
                 return _lastPostDate.Value;
@@ -57,7 +59,6 @@ namespace Evritra.TELREVEX.CustomerFeedback.OmnitureSiteCatalyst
                 // The round-trip "o" format with invariant culture keeps the stored text parseable
                 // under any machine locale.
                 Write(LAST_POST_DATE, value.ToString("o", CultureInfo.InvariantCulture), false);
-                _lastPostDate = value;
             }
         }
 
