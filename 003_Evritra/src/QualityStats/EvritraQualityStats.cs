@@ -57,7 +57,7 @@ namespace Evritra.QualityStats
         /// <summary>
         /// Used to send to Adobe Servers
         /// </summary>
-        private readonly Repositry1Manager _adobeTransmitter;
+        private readonly AdobeTransmitter _adobeTransmitter;
         private readonly ISystemSettingsManager _systemSettingsManager;
         private readonly IUserSettingsManager _userSettingsManager;
         private readonly IEventCacheProvider _offlineCacheManager;
@@ -152,7 +152,7 @@ namespace Evritra.QualityStats
             this.Locale = sysInfo.locale;
 
             // Post back to Adobe Servers
-            this._adobeTransmitter = new Repositry1Manager(reportSuite, this._qualityStatsSystemDataFolder, debug);
+            this._adobeTransmitter = new AdobeTransmitter(reportSuite, this._qualityStatsSystemDataFolder, debug);
             this._systemSettingsManager = new SystemSettingsManager(this._qualityStatsSystemDataFolder);
             this._userSettingsManager = new UserSettingsManager(this._qualityStatsUserDataFolder);
             this._subscriptionManager = new SubscriptionManager(this._qualityStatsSystemDataFolder);

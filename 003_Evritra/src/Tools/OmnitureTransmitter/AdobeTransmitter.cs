@@ -12,14 +12,14 @@ namespace Evritra.Tools.OmnitureTransmitter
     /// Posts events as XML, root "request", to the report suite's collection address, as the
     /// customer feedback upload plug-ins do.
     /// </summary>
-    public sealed class Repositry1Manager
+    public sealed class AdobeTransmitter
     {
         private const string REQUEST_CONTENT_TYPE = "text/xml; encoding='utf-8'";
         private const int REQUEST_TIMEOUT = 30000;
         private const string REQUEST_XML_ROOT = "request";
         private readonly string _serverUrl;
 
-        public Repositry1Manager(string reportSuite, string dataFolder, bool debug)
+        public AdobeTransmitter(string reportSuite, string dataFolder, bool debug)
         {
             if (string.IsNullOrEmpty(reportSuite))
             {
