@@ -777,8 +777,8 @@ namespace Evritra.QualityStats
         private string GetDateTimeNow()
         {
             DateTime curTime = DateTime.Now;
-            string curTimeStr = curTime.ToString("HH:mm:ss");
-            string curDateStr = curTime.ToString("yyyy-MM-dd");
+            string curTimeStr = curTime.ToString(Constants.Formatting.Time);
+            string curDateStr = curTime.ToString(Constants.Formatting.Date);
 
             string addInfo = _currentTimeZoneOffset;
             // Local time plus the fixed offset, for example "2024-03-07T14:05:09-05:00".

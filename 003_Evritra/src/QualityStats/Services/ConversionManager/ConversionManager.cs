@@ -130,7 +130,7 @@ namespace Evritra.QualityStats.Services.ConversionManager
         /// </summary>
         public string IdToString(string tableName, int id)
         {
-            var result = "Unknown";
+            var result = Constants.UnknownString;
             if (!string.IsNullOrEmpty(tableName))
             {
                 var mappingTable = GetMappingTable(tableName);
