@@ -153,12 +153,12 @@ namespace Evritra.TELREVEX.Core.Logging
                                     {
                                         // The value must fit a UInt32, as a DWORD does. Negative or
                                         // larger numbers throw and end loading.
-                                        tempdata.Detail = (long)Convert.ToUInt32(regres, CultureInfo.InvariantCulture);
+                                        tempdata.Detail = Convert.ToUInt32(regres, CultureInfo.InvariantCulture);
                                     }
                                     regres = subkey.GetValue(m_Type, null);
                                     if (regres != null) 
                                     {
-                                        tempdata.Type = (long)Convert.ToUInt32(regres, CultureInfo.InvariantCulture);
+                                        tempdata.Type = Convert.ToUInt32(regres, CultureInfo.InvariantCulture);
                                     }
                                     regres = subkey.GetValue(m_SeparateThreads, null);
                                     if (regres != null)

@@ -112,7 +112,7 @@ namespace Evritra.TELREVEX.Core.Logging
                         // The date text follows the current culture; every number after it uses
                         // the invariant culture.
                         data_out += data.Time.Date.ToShortDateString() + " " + data.Time.TimeOfDay.ToString() + "> <";
-                        switch((LogLevel)data.Level)
+                        switch(data.Level)
                         {
                             case LogLevel.AuditFailure   : data_out += "AUDIT_FAILURE> <"; break;
                             case LogLevel.AuditSuccess   : data_out += "AUDIT_SUCCESS> <"; break;

@@ -107,7 +107,7 @@ namespace Evritra.TELREVEX.Core.Logging
                 if(false == System.Diagnostics.EventLog.SourceExists(wTarget)) 
                     System.Diagnostics.EventLog.CreateEventSource(wTarget,wTarget);
 // log, in its respective event log
-                switch((LogLevel) data.Level)
+                switch(data.Level)
                 {
                     // With no event ID, the level is used as both event ID and category; for
                     // example Error gives ID 4 and category 4. With an ID taken from the message,
@@ -118,32 +118,32 @@ namespace Evritra.TELREVEX.Core.Logging
                     case LogLevel.UnitTestFailure: System.Diagnostics.EventLog.WriteEntry(wTarget,data.Log,
                                                                                  System.Diagnostics.EventLogEntryType.Error,
                                                                                  (-1 == wEventID) ? (int) data.Level : wEventID,
-                                                                                 (-1 == wEventID) ? (short)((int)data.Level) : (short)0,
+                                                                                 (-1 == wEventID) ? (short)data.Level : (short)0,
                                                                                  data.Buffer);
                                                    break;
 
                     case LogLevel.Warning :System.Diagnostics.EventLog.WriteEntry(wTarget,data.Log,
                                                                                  System.Diagnostics.EventLogEntryType.Warning,
                                                                                  (-1 == wEventID) ? (int) data.Level : wEventID,
-                                                                                 (-1 == wEventID) ? (short)((int)data.Level) : (short)0,
+                                                                                 (-1 == wEventID) ? (short)data.Level : (short)0,
                                                                                  data.Buffer);
                                            break;
                     case LogLevel.Information : System.Diagnostics.EventLog.WriteEntry(wTarget,data.Log,
                                                                                  System.Diagnostics.EventLogEntryType.Information,
                                                                                  (-1 == wEventID) ? (int) data.Level : wEventID,
-                                                                                 (-1 == wEventID) ? (short)((int)data.Level) : (short)0,
+                                                                                 (-1 == wEventID) ? (short)data.Level : (short)0,
                                                                                  data.Buffer);
                                                break;
                     case LogLevel.AuditSuccess : System.Diagnostics.EventLog.WriteEntry(wTarget,data.Log,
                                                                                  System.Diagnostics.EventLogEntryType.SuccessAudit,
                                                                                  (-1 == wEventID) ? (int) data.Level : wEventID,
-                                                                                 (-1 == wEventID) ? (short)((int)data.Level) : (short)0,
+                                                                                 (-1 == wEventID) ? (short)data.Level : (short)0,
                                                                                  data.Buffer);
                                                  break;
                     case LogLevel.AuditFailure : System.Diagnostics.EventLog.WriteEntry(wTarget,data.Log,
                                                                                  System.Diagnostics.EventLogEntryType.FailureAudit,
                                                                                  (-1 == wEventID) ? (int) data.Level : wEventID,
-                                                                                 (-1 == wEventID) ? (short)((int)data.Level) : (short)0,
+                                                                                 (-1 == wEventID) ? (short)data.Level : (short)0,
                                                                                  data.Buffer);
                                                  break;
                     // Levels without their own case, such as Debug, Success and Failure, are
@@ -151,7 +151,7 @@ namespace Evritra.TELREVEX.Core.Logging
                     default :System.Diagnostics.EventLog.WriteEntry(wTarget,data.Log,
                                                                                  System.Diagnostics.EventLogEntryType.Error,
                                                                                  (-1 == wEventID) ? (int) data.Level : wEventID,
-                                                                                 (-1 == wEventID) ? (short)((int)data.Level) : (short)0,
+                                                                                 (-1 == wEventID) ? (short)data.Level : (short)0,
                                                                                  data.Buffer);
                                                break;
                 }

@@ -137,7 +137,7 @@ namespace Evritra.TELREVEX.Core.Logging
                                 // The thread split applies only when the target has exactly one
                                 // dot. For example, "app.log" on thread 7 becomes "app_7.log",
                                 // while "my.app.log" is left unchanged.
-                                if(outdata.SeparateThreads && outdata.SeparateThreads)
+                                if(outdata.SeparateThreads)
                                 {
                                     // append the Thread ID to the filename
                                     string[] szFile = szTarget.Split(new Char[]{'.'});
