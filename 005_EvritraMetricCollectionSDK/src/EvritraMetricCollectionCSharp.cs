@@ -320,8 +320,6 @@ namespace Evritra.MetricCollectionSDK
             String appID;
             lock (LockingVar)
             {
-                appID = string.Empty;
-
                 // Registry.GetValue returns null when the key or value is absent, which triggers
                 // creation.
                 appID = (String)Registry.GetValue(GuidRegistryLocation, appName, null);

@@ -568,7 +568,6 @@ namespace Evritra.TELREVEX.CustomerFeedbackSDK
             // logging for the same app cannot both find no ID and store different ones.
             lock (LockingVar)
             {   
-                guid = string.Empty;
                 guid = (string)Registry.GetValue(GuidRegistryLocation, appName, null);
 
                 //if nothing present set to defaukt
@@ -624,7 +623,7 @@ namespace Evritra.TELREVEX.CustomerFeedbackSDK
 
             // This is UTC on a 12-hour clock with an AM/PM marker, in the same form on every
             // machine, for example "03/14/2015 03:04:05 PM".
-            eventData[Constants.timestamp] = DateTime.UtcNow.ToString("MM/dd/yyyy hh:mm:ss tt", System.Globalization.CultureInfo.InvariantCulture); ;
+            eventData[Constants.timestamp] = DateTime.UtcNow.ToString("MM/dd/yyyy hh:mm:ss tt", System.Globalization.CultureInfo.InvariantCulture);
 
             // The registry is re-read on every event, so the test switch can be flipped while the
             // app is running.
