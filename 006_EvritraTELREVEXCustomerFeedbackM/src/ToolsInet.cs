@@ -33,8 +33,7 @@ namespace Evritra.TELREVEX.CustomerFeedback.Manager
 
             // Both operands are the same test, and "https" also starts with "http", so only the
             // scheme prefix is checked.
-            if (!netAddress.OriginalString.StartsWith("http", StringComparison.Ordinal) ||
-                !netAddress.OriginalString.StartsWith("http", StringComparison.Ordinal))
+            if (!netAddress.OriginalString.StartsWith("http", StringComparison.Ordinal))
             {
                 throw new ArgumentException("URL argument must use the HTTP protocol");
             }

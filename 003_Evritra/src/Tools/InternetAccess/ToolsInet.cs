@@ -26,8 +26,7 @@ namespace Evritra.Tools.InternetAccess {
 
             // The ordinal prefix test is case-sensitive, so "https" addresses pass and "HTTP" ones
             // are rejected.
-            if (!netAddress.OriginalString.StartsWith("http", StringComparison.Ordinal) ||
-                 !netAddress.OriginalString.StartsWith("http", StringComparison.Ordinal)) {
+            if (!netAddress.OriginalString.StartsWith("http", StringComparison.Ordinal)) {
                 throw new System.ArgumentException("URL argument must use the HTTP protocol");
             }
 
