@@ -31,8 +31,7 @@ namespace Evritra.TELREVEX.CustomerFeedback.Manager
                 throw new ArgumentNullException("netAddress", "URI argumnet cannot be null");
             }
 
-            // Both operands are the same test, and "https" also starts with "http", so only the
-            // scheme prefix is checked.
+            // "https" also starts with "http", so only the scheme prefix is checked.
             if (!netAddress.OriginalString.StartsWith("http", StringComparison.Ordinal))
             {
                 throw new ArgumentException("URL argument must use the HTTP protocol");
